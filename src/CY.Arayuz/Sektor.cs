@@ -32,8 +32,8 @@ public abstract class ArayuzSektoru
     public virtual IEnumerable<EkranSenaryosu> EkranSenaryolari(Uygulama app) => [];
 
     /// <summary>Programın uygulama fabrikası: davranışlar, şema, yeni veritabanında Başlangıç kancaları;
-    /// demo istenirse Demo kancaları. Oturum açmak çağıranın işidir.</summary>
-    public Uygulama UygulamaAc(string yol, bool demo = false)
+    /// demo istenirse Demo kancaları; kullanıcı verilirse oturum açılır.</summary>
+    public Uygulama UygulamaAc(string yol, bool demo = false, Kayit? kullanici = null)
     {
         var d = new Davranis();
         Davranislar(d);
@@ -43,20 +43,18 @@ public abstract class ArayuzSektoru
             app.AyarYaz("firma_adi", DemoFirmaAdi);
             foreach (var f in d.Demolar) f(app);
         }
+        if (kullanici is not null) app.Kimlik.Giris(kullanici);
         return app;
     }
+
+    public static Kayit TestYoneticisi => new() { ["id"] = 0L, ["ad_soyad"] = "Test yöneticisi", ["rol"] = "yonetici" };
 
     /// <summary>Kayıtlı testler: her biri taze bir bellek veritabanında, yönetici oturumuyla.</summary>
     public List<TestKosucu.Sonuc> TestleriCalistir()
     {
         var d = new Davranis();
         Davranislar(d);
-        return TestKosucu.Calistir(d, () =>
-        {
-            var app = UygulamaAc(":memory:");
-            app.Kimlik.Giris(new Kayit { ["id"] = 0L, ["ad_soyad"] = "Test yöneticisi", ["rol"] = "yonetici" });
-            return app;
-        });
+        return TestKosucu.Calistir(d, () => UygulamaAc(":memory:", kullanici: TestYoneticisi));
     }
 }
 
