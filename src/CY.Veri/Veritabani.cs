@@ -118,6 +118,16 @@ public sealed class Veritabani : IDisposable
         Sorgu($"UPDATE `{tablo}` SET {string.Join(", ", alanlar.Select(a => $"`{a}` = ?"))} WHERE `id` = ?", p.ToArray());
     }
 
+    /// <summary>Kancasız doğrudan ekleme; yeni id'yi döner.</summary>
+    public long Ekle(string tablo, Kayit degerler)
+    {
+        var t = Sema?.Tablolar.GetValueOrDefault(tablo);
+        var alanlar = degerler.Alanlar.Where(a => a != "id" && (t is null || t.AlanVar(a))).ToList();
+        Sorgu($"INSERT INTO `{tablo}` ({string.Join(", ", alanlar.Select(a => $"`{a}`"))}) VALUES ({string.Join(", ", alanlar.Select(_ => "?"))})",
+            alanlar.Select(a => t is null ? degerler[a] : t.Alan(a).Yazilacak(degerler[a])).ToArray());
+        return SonId();
+    }
+
     /// <summary>Tek işlem (transaction); iç içe çağrılar savepoint olur. Hata olursa hepsi geri alınır.</summary>
     public void Islem(Action islem)
     {

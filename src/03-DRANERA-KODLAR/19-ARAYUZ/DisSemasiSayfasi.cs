@@ -105,7 +105,7 @@ public static class DisSemasiSayfasi
                 if (!Cevir.SayisalMi(islemSecim)) throw new Hata("Bir işlem seçin.");
                 var islemK = app.Bul("islem", Cevir.Tam(islemSecim)) ?? throw new Hata("Seçilen işlem artık kullanılmıyor.");
                 var dis = secili.Where(kalici.Contains).ToList();
-                bool disIslemi = islemK.Metin("birim") == "dis";
+                bool disIslemi = islemK.Metin("uygulama") is "dis" or "yuzey";
                 var mevcut = plan != null ? app.Kalemler("tedavi_plani", plan.Id) : new List<Kayit>();
 
                 List<Kayit> satirlar;

@@ -172,14 +172,14 @@ public static class GrArayuz
 
         var islemler = new List<UIElement>();
         if (app.Kimlik.RolIzinli("hekim", "asistan", "koordinator"))
-            islemler.Add(Ui.Buton("Diş şeması ve plan", onem: "ana", simge: "dis", tiklandi: () => Gezgin.Sayfa("dis-semasi", new { hasta_id = id })));
+            islemler.Add(Ui.Buton("Diş şeması ve plan", onem: "ana", simge: "dis", tiklandi: () => Gezgin.Sayfa("dis-semasi", new { hasta = id })));
         if (app.Kimlik.Izin("randevu", "yaz"))
         {
             long? hekim = h.TamVeyaNull("sorumlu_hekim_id");
             islemler.Add(Ui.Buton("Randevu ver", onem: "ikincil", simge: "takvim", tiklandi: () => Gezgin.YeniKayit("randevu", new { hasta_id = id, hekim_id = hekim })));
         }
         if (app.Kimlik.Izin("onam", "yaz"))
-            islemler.Add(Ui.Buton("Onam al", onem: "ikincil", simge: "sertifika", tiklandi: () => Gezgin.Sayfa("onam-imza", new { hasta_id = id })));
+            islemler.Add(Ui.Buton("Onam al", onem: "ikincil", simge: "sertifika", tiklandi: () => Gezgin.Sayfa("onam-imza", new { hasta = id })));
         if (app.Kimlik.Izin("tahsilat", "yaz"))
             islemler.Add(Ui.Buton("Tahsilat", onem: "ikincil", simge: "para", tiklandi: () => Gezgin.YeniKayit("tahsilat", new { hasta_id = id })));
         string? firma = app.Ayar("firma_adi");
@@ -226,12 +226,12 @@ public static class GrArayuz
         var islemler = new List<UIElement>();
         long? hasta = p.TamVeyaNull("hasta_id");
         if (app.Kimlik.RolIzinli("hekim", "asistan", "koordinator") && hasta.HasValue)
-            islemler.Add(Ui.Buton("Diş şeması", onem: "ikincil", simge: "dis", tiklandi: () => Gezgin.Sayfa("dis-semasi", new { hasta_id = hasta, plan_id = id })));
+            islemler.Add(Ui.Buton("Diş şeması", onem: "ikincil", simge: "dis", tiklandi: () => Gezgin.Sayfa("dis-semasi", new { hasta, plan = id })));
         islemler.Add(Ui.Buton("Teklif yazdır", onem: "ikincil", simge: "yazdir", tiklandi: () => Gezgin.Yazdir("tedavi_plani", id, "teklif")));
         if (hasta.HasValue && app.Kimlik.Izin("onam", "yaz"))
-            islemler.Add(Ui.Buton("Onam başlat", onem: "ikincil", simge: "sertifika", tiklandi: () => Gezgin.Sayfa("onam-imza", new { hasta_id = hasta, plan_id = id })));
+            islemler.Add(Ui.Buton("Onam başlat", onem: "ikincil", simge: "sertifika", tiklandi: () => Gezgin.Sayfa("onam-imza", new { hasta, plan = id })));
         if (hasta.HasValue && app.Kimlik.Izin("tahsilat", "yaz"))
-            islemler.Add(Ui.Buton("Tahsilat al", onem: "ikincil", simge: "para", tiklandi: () => Gezgin.YeniKayit("tahsilat", new { hasta_id = hasta, plan_id = id, doviz = dv })));
+            islemler.Add(Ui.Buton("Tahsilat al", onem: "ikincil", simge: "para", tiklandi: () => Gezgin.YeniKayit("tahsilat", new { hasta_id = hasta, tedavi_plani_id = id, doviz = dv })));
         k.Children.Add(Dugmeler(islemler));
         return Ui.Bolum("Plan özeti", k);
     }
@@ -261,7 +261,7 @@ public static class GrArayuz
         {
             long id = r.Id;
             string tar = ClinicBilling.Gun(r["baslangic"]);
-            islemler.Add(Ui.Buton("Seans kapanışı", "ana", "onay", () => Gezgin.Sayfa("seans-kapat", new { randevu_id = id, tarih = tar })));
+            islemler.Add(Ui.Buton("Seans kapanışı", "ana", "onay", () => Gezgin.Sayfa("seans-kapat", new { randevu = id, tarih = tar })));
         }
         k.Children.Add(Dugmeler(islemler));
         return Ui.Bolum("Randevu", k);
@@ -303,7 +303,7 @@ public static class GrArayuz
             long? plan = k.TamVeyaNull("tedavi_plani_id");
             return Ui.Bolum("İmza", Ui.Dikey(10,
                 Ui.Uyari("Onam henüz imzalanmadı.", "uyari"),
-                Ui.Buton("İmza ekranını aç", "ana", "sertifika", () => Gezgin.Sayfa("onam-imza", new { hasta_id = hasta, sablon_id = sablon, plan_id = plan }))));
+                Ui.Buton("İmza ekranını aç", "ana", "sertifika", () => Gezgin.Sayfa("onam-imza", new { hasta, sablon, plan }))));
         }
         bool tamam = ClinicBilling.OnamDogru(k);
         var metin = new TextBox { Text = k.Metin("metin_anlik"), IsReadOnly = true, TextWrapping = TextWrapping.Wrap,
@@ -458,7 +458,7 @@ public static class GrArayuz
         var rows = randevular.Select(r =>
         {
             long rid = r.Id;
-            return new object[] { Ui.Kalin(ClinicBilling.SaatDk(r["baslangic"])), Ui.Baglanti(app.GorunumAdi("hasta", r.Tam("hasta_id")), () => Gezgin.Sayfa("seans-kapat", new { randevu_id = rid })),
+            return new object[] { Ui.Kalin(ClinicBilling.SaatDk(r["baslangic"])), Ui.Baglanti(app.GorunumAdi("hasta", r.Tam("hasta_id")), () => Gezgin.Sayfa("seans-kapat", new { randevu = rid })),
                 app.GorunumAdi("hekim", r.Tam("hekim_id")), Ui.SecimRozeti(app, "randevu", "tur", r["tur"]), Ui.SecimRozeti(app, "randevu", "durum", r["durum"]),
                 RandevuRozetleri(r["uyarilar"]) };
         }).ToList();

@@ -202,16 +202,16 @@ public sealed class ObvoTraSektoru : ArayuzSektoru
             ["baslangic <="] = bugun + " 23:59:59", ["durum"] = "geldi" }, "baslangic ASC", 1).FirstOrDefault()
             ?? app.Listele("randevu", new Kosul { ["baslangic >="] = bugun + " 00:00:00",
                 ["baslangic <="] = bugun + " 23:59:59" }, "baslangic ASC", 1).FirstOrDefault();
-        if (randevu is not null) yield return new("sayfa-seans-kapat-randevu", "s:seans-kapat", new { kimlik = randevu.Id, tarih = bugun });
+        if (randevu is not null) yield return new("sayfa-seans-kapat-randevu", "s:seans-kapat", new { randevu = randevu.Id, tarih = bugun });
         var plan = app.Listele("tedavi_plani", new Kosul { ["durum"] = "sunuldu", ["hasta_id !="] = null }, "id DESC", 1).FirstOrDefault();
-        if (plan is not null) yield return new("sayfa-dis-semasi-plan", "s:dis-semasi", new { hastaKimlik = plan.Tam("hasta_id"), planKimlik = plan.Id });
+        if (plan is not null) yield return new("sayfa-dis-semasi-plan", "s:dis-semasi", new { hasta = plan.Tam("hasta_id"), plan = plan.Id });
         var bekleyen = app.Listele("onam", new Kosul { ["durum"] = "bekliyor" }, "id DESC", 1).FirstOrDefault();
         if (bekleyen is not null)
         {
-            yield return new("sayfa-onam-imza-sablon", "s:onam-imza", new { hastaKimlik = bekleyen.Tam("hasta_id"), sablonKimlik = bekleyen.Tam("sablon_id"), planKimlik = bekleyen.Tam("tedavi_plani_id"), validasyon = 1 });
-            yield return new("sayfa-onam-imza-secim", "s:onam-imza", new { hastaKimlik = bekleyen.Tam("hasta_id") });
+            yield return new("sayfa-onam-imza-sablon", "s:onam-imza", new { hasta = bekleyen.Tam("hasta_id"), sablon = bekleyen.Tam("sablon_id"), plan = bekleyen.Tam("tedavi_plani_id"), validasyon = 1 });
+            yield return new("sayfa-onam-imza-secim", "s:onam-imza", new { hasta = bekleyen.Tam("hasta_id") });
         }
-        yield return new("sayfa-hakedis-hesap-bu-ay", "s:hakedis-hesap", new { donemBasi = Tr.AyBasi(), donemSonu = bugun });
+        yield return new("sayfa-hakedis-hesap-bu-ay", "s:hakedis-hesap", new { bas = Tr.AyBasi(), bit = bugun });
         var talep = app.Listele("talep", new Kosul { ["varis_zamani !="] = null, ["asama"] = "kapora" }, "varis_zamani DESC", 1).FirstOrDefault();
         if (talep is not null) yield return new("liste-talep-yolculuk", "v:talep", talep.Id);
         var onam = app.Listele("onam", new Kosul { ["durum"] = "imzalandi" }, "id DESC", 1).FirstOrDefault();
