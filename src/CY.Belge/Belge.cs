@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text;
 using CY.Veri;
 
@@ -14,6 +13,9 @@ public static class BelgeBicim
     /// <summary>Kullanıcı metnindeki biçim karakterlerini (\ ve *) kaçırır.</summary>
     public static string Kacis(string? metin) => (metin ?? "").Replace("\\", "\\\\").Replace("*", "\\*");
 
+    /// <summary>HTML'de anlamı olan karakterler; Türkçe harfler olduğu gibi kalır.</summary>
+    internal static string Kodla(string? metin) => (metin ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
+
     /// <summary>**kalın**, \ kaçışları ve satır sonlarıyla metni HTML'e çevirir.</summary>
     internal static string Html(string? metin)
     {
@@ -23,10 +25,10 @@ public static class BelgeBicim
         for (int i = 0; i < m.Length; i++)
         {
             char c = m[i];
-            if (c == '\\' && i + 1 < m.Length) sb.Append(WebUtility.HtmlEncode(m[++i].ToString()));
+            if (c == '\\' && i + 1 < m.Length) sb.Append(Kodla(m[++i].ToString()));
             else if (c == '*' && i + 1 < m.Length && m[i + 1] == '*') { sb.Append(kalin ? "</b>" : "<b>"); kalin = !kalin; i++; }
             else if (c == '\n') sb.Append("<br>");
-            else if (c != '\r') sb.Append(WebUtility.HtmlEncode(c.ToString()));
+            else if (c != '\r') sb.Append(Kodla(c.ToString()));
         }
         if (kalin) sb.Append("</b>");
         return sb.ToString();
@@ -126,7 +128,7 @@ public class BelgeYazici : BelgeIcerigi
 
     /// <summary>Tam HTML sayfası.</summary>
     public string Sayfa(string baslik, string? firma)
-        => "<!DOCTYPE html><html lang=\"tr\"><head><meta charset=\"utf-8\"><title>" + WebUtility.HtmlEncode(baslik) + "</title><style>" +
+        => "<!DOCTYPE html><html lang=\"tr\"><head><meta charset=\"utf-8\"><title>" + BelgeBicim.Kodla(baslik) + "</title><style>" +
            "body{font-family:Segoe UI,Arial,sans-serif;font-size:13px;color:#1f2937;max-width:820px;margin:24px auto}" +
            "h1{font-size:20px;margin:0 0 4px}.firma{color:#6b7280;margin-bottom:16px}.kutu{border:1px solid #d1d5db;border-radius:6px;padding:8px 12px;margin:8px 0}" +
            ".kb{font-weight:600;margin-bottom:4px}.iki{display:flex;gap:12px}.iki>div{flex:1}table{border-collapse:collapse;width:100%;margin:8px 0}" +
@@ -134,8 +136,8 @@ public class BelgeYazici : BelgeIcerigi
            ".tanim th{text-align:left;color:#6b7280;font-weight:400;width:40%;padding:2px 6px}.toplam{width:50%;margin-left:auto}" +
            ".toplam th{text-align:left;font-weight:400}.toplam td{text-align:right}.not{color:#4b5563;font-size:12px}.uzun{white-space:normal;line-height:1.5}" +
            ".imzalar{display:flex;gap:24px;margin-top:32px}.imza{flex:1;text-align:center}.imza .ic{border-bottom:1px solid #111;height:48px;margin-bottom:4px}" +
-           "@media print{body{margin:0}}</style></head><body><h1>" + WebUtility.HtmlEncode(baslik) + "</h1><div class=\"firma\">" +
-           WebUtility.HtmlEncode(firma ?? "") + "</div>\n" + Html + "</body></html>";
+           "@media print{body{margin:0}}</style></head><body><h1>" + BelgeBicim.Kodla(baslik) + "</h1><div class=\"firma\">" +
+           BelgeBicim.Kodla(firma ?? "") + "</div>\n" + Html + "</body></html>";
 }
 
 /// <summary>Sektörün kaydettiği belgeler (ArayuzUzantilari.BelgeYaz).</summary>

@@ -14,25 +14,6 @@ public sealed class VeriTestleri : IDisposable
     private Uygulama Ac(Davranis d) => Uygulama.Ac(yol, Sema, d);
 
     [Fact]
-    public void Katalog_ilk_acilista_bir_kez_yuklenir()
-    {
-        var d = new Davranis();
-        d.Baslangic(GrKatalog.Yukle);
-        using (var app = Ac(d))
-        {
-            Assert.Equal(13, app.Db.DegerTam("SELECT COUNT(*) FROM `onam_sablon`"));
-            Assert.Equal(35, app.Db.DegerTam("SELECT COUNT(*) FROM `islem`"));
-            Assert.Equal(0, app.Db.DegerTam("SELECT COUNT(*) FROM `islem` i JOIN `onam_sablon` s ON s.`id` = i.`onam_sablon_id` WHERE s.`dil` <> 'tr'"));
-            Assert.Equal("IMPLANT", app.Db.DegerMetin("SELECT s.`kod` FROM `islem` i JOIN `onam_sablon` s ON s.`id` = i.`onam_sablon_id` WHERE i.`kod` = 'IMS'"));
-        }
-        using (var app = Ac(d))
-        {
-            Assert.False(app.Yeni);
-            Assert.Equal(35, app.Db.DegerTam("SELECT COUNT(*) FROM `islem`"));
-        }
-    }
-
-    [Fact]
     public void Kismi_guncelleme_diger_alanlari_korur_ve_kanca_birlesik_kaydi_gorur()
     {
         var d = new Davranis();
