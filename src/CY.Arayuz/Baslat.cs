@@ -75,7 +75,9 @@ public static class Baslat
                     case "r:": gorunum.SayfaAc(hedef, new SayfaBaglami().Doldur(s.Parametre), true); break;
                     default: gorunum.DetayAc(hedef, Cevir.Tam(s.Parametre)); break;
                 }
-                var e = new Border { Width = 1280, Child = gorunum.Icerik.Content as UIElement, Padding = new Thickness(20) };
+                var icerik = gorunum.Icerik.Content as UIElement;
+                gorunum.Icerik.Content = null;
+                var e = new Border { Width = 1280, Child = icerik, Padding = new Thickness(20) };
                 e.SetResourceReference(Border.BackgroundProperty, "PageBrush");
                 e.Measure(new Size(1280, double.PositiveInfinity));
                 e.Arrange(new Rect(e.DesiredSize));
