@@ -152,21 +152,6 @@ public class Uygulama : IDisposable
         return Db.Satirlar($"SELECT * FROM `{t.KalemTablo}` WHERE `{t.KalemAnahtar}` = ? ORDER BY {sira}", id);
     }
 
-    private long Yaz(VarlikTanim t, Kayit k, long? id)
-    {
-        var alanlar = k.Alanlar.Where(a => a != "id" && t.AlanVar(a)).ToList();
-        var p = alanlar.Select(a => t.Alan(a).Yazilacak(k[a])).ToList();
-        if (id is long mevcut)
-        {
-            if (alanlar.Count > 0)
-                Db.Sorgu($"UPDATE `{t.Ad}` SET {string.Join(", ", alanlar.Select(a => $"`{a}` = ?"))} WHERE `id` = ?", p.Append(mevcut).ToArray());
-            return mevcut;
-        }
-        Db.Sorgu(alanlar.Count == 0 ? $"INSERT INTO `{t.Ad}` DEFAULT VALUES"
-            : $"INSERT INTO `{t.Ad}` ({string.Join(", ", alanlar.Select(a => $"`{a}`"))}) VALUES ({string.Join(", ", alanlar.Select(_ => "?"))})", p.ToArray());
-        return Db.SonId();
-    }
-
     /// <summary>Ekler ya da kısmen günceller; kancalar birleşik kaydı görür. kalemler null ise alt satırlara dokunulmaz.</summary>
     public long Kaydet(string varlik, Kayit kayit, long? id = null, IEnumerable<Kayit>? kalemler = null, KaydetSecenek? secenek = null)
     {
@@ -192,7 +177,8 @@ public class Uygulama : IDisposable
             if (eski is null)
                 foreach (var a in t.Alanlar.Where(a => a.Numara is not null && Cevir.Bos(k[a.Ad])))
                     k[a.Ad] = a.Numara + (Db.DegerTam("SELECT `seq` FROM sqlite_sequence WHERE `name` = ?", t.Ad) + 1).ToString("D5");
-            sonuc = Yaz(t, k, id);
+            if (id is long varolan) Db.Guncelle(t.Ad, k, sonuc = varolan);
+            else sonuc = Db.Ekle(t.Ad, k);
             k["id"] = sonuc;
             if (kl is not null && t.KalemTablo is not null)
             {
@@ -202,8 +188,8 @@ public class Uygulama : IDisposable
                 foreach (var s in kl)
                 {
                     s[t.KalemAnahtar!] = sonuc;
-                    bool kayitli = mevcut.Contains(s.Id);
-                    s["id"] = Yaz(ct, s, kayitli ? s.Id : null);
+                    if (mevcut.Contains(s.Id)) Db.Guncelle(ct.Ad, s, s.Id);
+                    else s["id"] = Db.Ekle(ct.Ad, s);
                     kalan.Add(s.Id);
                 }
                 foreach (var sil in mevcut.Where(x => !kalan.Contains(x))) Db.Sorgu($"DELETE FROM `{ct.Ad}` WHERE `id` = ?", sil);

@@ -123,7 +123,8 @@ public sealed class Veritabani : IDisposable
     {
         var t = Sema?.Tablolar.GetValueOrDefault(tablo);
         var alanlar = degerler.Alanlar.Where(a => a != "id" && (t is null || t.AlanVar(a))).ToList();
-        Sorgu($"INSERT INTO `{tablo}` ({string.Join(", ", alanlar.Select(a => $"`{a}`"))}) VALUES ({string.Join(", ", alanlar.Select(_ => "?"))})",
+        Sorgu(alanlar.Count == 0 ? $"INSERT INTO `{tablo}` DEFAULT VALUES"
+            : $"INSERT INTO `{tablo}` ({string.Join(", ", alanlar.Select(a => $"`{a}`"))}) VALUES ({string.Join(", ", alanlar.Select(_ => "?"))})",
             alanlar.Select(a => t is null ? degerler[a] : t.Alan(a).Yazilacak(degerler[a])).ToArray());
         return SonId();
     }

@@ -341,10 +341,9 @@ public static class ClinicBilling
         }
         PlanHesapla(k, satirlar);
         var indirim = k.Ondalik("toplam_indirim_yuzdesi");
-        var limit = app.Kimlik.Kullanici?.Ondalik("indirim_yetkisi") ?? 0;
-        k["onay_durumu"] = indirim <= 0.005m ? null : Yonetici(app) ? "onaylandi"
-            : eski?.Metin("onay_durumu") == "onaylandi" && indirim <= eski.Ondalik("toplam_indirim_yuzdesi") + 0.005m || indirim <= limit + 0.005m ? eski?["onay_durumu"] as string ?? null
-            : "onay_bekliyor";
+        bool onayli = Yonetici(app) || eski?.Metin("onay_durumu") == "onaylandi" && indirim <= eski.Ondalik("toplam_indirim_yuzdesi") + 0.005m;
+        bool yetkili = onayli || indirim <= (app.Kimlik.Kullanici?.Ondalik("indirim_yetkisi") ?? 0) + 0.005m;
+        k["onay_durumu"] = indirim <= 0.005m ? null : !yetkili ? "onay_bekliyor" : onayli ? "onaylandi" : null;
         return k;
     }
 
@@ -795,8 +794,8 @@ public static class ClinicBilling
     /// <summary>Talep kabul (ya da sonrası) aşamasına geçince hasta kartını oluşturup bağlar.</summary>
     public static void TalepSonra(Kayit k, Kayit? eski, Uygulama app)
     {
-        bool acildi(Kayit? t) => t?.Metin("asama") is "kabul" or "kapora" or "geldi";
-        if (!acildi(k) || acildi(eski) || !Cevir.Bos(k["hasta_id"])) return;
+        static bool Acik(Kayit? t) => t?.Metin("asama") is "kabul" or "kapora" or "geldi";
+        if (!Acik(k) || Acik(eski) || !Cevir.Bos(k["hasta_id"])) return;
         var ad = Metin(k["ad_soyad"]).Split(' ', StringSplitOptions.RemoveEmptyEntries);
         string ulke = k.Metin("ulke").ToUpperInvariant();
         long hid = app.Kaydet("hasta", new Kayit

@@ -92,7 +92,6 @@ public static class GrDemo
         long Tahsilat(long hasta, long? plan, string tarih, string tur, string yontem, string doviz, decimal tutar, string? belgeNo = null)
             => K("tahsilat", new Kayit { ["hasta_id"] = hasta, ["tedavi_plani_id"] = plan, ["tarih"] = tarih, ["tur"] = tur, ["odeme_yontemi"] = yontem, ["doviz"] = doviz, ["tutar"] = tutar,
                 ["belge_durumu"] = belgeNo is null ? "kesilmedi" : "kesildi", ["belge_no"] = belgeNo });
-        var implantSW = new Kayit { ["implant_marka"] = "Straumann", ["implant_model"] = "BLT Roxolid SLActive", ["implant_cap"] = 4.1m, ["implant_boy"] = 10m };
 
         // ---- Selin: dört aydır süren, ödemesi geride kalan plan (hakediş kaynakları da buradan)
         long pSelin = K("tedavi_plani", new Kayit { ["hasta_id"] = selin, ["hekim_id"] = h1, ["tarih"] = Gun(-150), ["plan_adi"] = "Kanal ve kron", ["durum"] = "kabul",
@@ -131,8 +130,8 @@ public static class GrDemo
         var kElif = Kalemler(pElif);
         Tahsilat(elif, pElif, Ay(-2, 0), "kapora", "havale", "TRY", 10400, "EA-2025-0650");
         Onam(elif, "IMPLANT", pElif, h2, Ay(-1, 7) + " 09:00:00");
-        Seans(elif, h2, Ay(-1, 7) + " 10:00:00", Yap(kElif[2]), Yap(kElif[0], new Kayit { ["lot_no"] = "SW2K-24A17", ["seri_udi"] = "(01)07630031725498(17)290630(10)SW2K-24A17", ["implant_marka"] = implantSW["implant_marka"],
-            ["implant_model"] = implantSW["implant_model"], ["implant_cap"] = 4.1m, ["implant_boy"] = 10m }));
+        Seans(elif, h2, Ay(-1, 7) + " 10:00:00", Yap(kElif[2]), Yap(kElif[0], new Kayit { ["lot_no"] = "SW2K-24A17", ["seri_udi"] = "(01)07630031725498(17)290630(10)SW2K-24A17", ["implant_marka"] = "Straumann",
+            ["implant_model"] = "BLT Roxolid SLActive", ["implant_cap"] = 4.1m, ["implant_boy"] = 10m }));
         K("lab_is", new Kayit { ["hasta_id"] = elif, ["laboratuvar_id"] = lab, ["asama"] = "olcu_gonderildi", ["istenen_teslim"] = Gun(10), ["gelis_tarihi"] = Gun(-1) });
 
         // ---- Emre: tamamlanmış ve ödenmiş plan; 12 ayda üç kez gelmedi
