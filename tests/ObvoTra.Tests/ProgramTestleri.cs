@@ -4,13 +4,26 @@ using Xunit;
 
 namespace ObvoTra.Tests;
 
+/// <summary>Programa kayıtlı iş kuralı testleri (GrTestler): "--test" gibi, sektörün fabrikası ve test koşucusuyla.</summary>
 public sealed class ProgramTestleri
 {
-    [Fact]
-    public void Programa_kayitli_is_kurali_testleri_gecer()
+    private static readonly Lazy<List<TestKosucu.Sonuc>> Sonuclar = new(() => new ObvoTraSektoru().TestleriCalistir());
+
+    public static TheoryData<string> Adlar()
     {
-        var sonuclar = new ObvoTraSektoru().TestleriCalistir();
-        Assert.Equal(5, sonuclar.Count);
-        Assert.All(sonuclar, s => Assert.True(s.Gecti, s.Ad + ": " + s.Hata));
+        var d = new Davranis();
+        new ObvoTraSektoru().Davranislar(d);
+        return new TheoryData<string>(d.Testler.Select(t => t.Ad));
     }
+
+    [Theory]
+    [MemberData(nameof(Adlar))]
+    public void Kayitli_test_gecer(string ad)
+    {
+        var sonuc = Sonuclar.Value.Single(s => s.Ad == ad);
+        Assert.True(sonuc.Gecti, sonuc.Hata);
+    }
+
+    [Fact]
+    public void Bes_test_kayitli() => Assert.Equal(5, Sonuclar.Value.Count);
 }

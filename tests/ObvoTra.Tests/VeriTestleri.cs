@@ -46,6 +46,8 @@ public sealed class VeriTestleri : IDisposable
         Assert.Equal(0, app.Db.DegerTam("SELECT COUNT(*) FROM `plan_kalem` WHERE `id` = ?", ilk[1].Id));
         app.Kaydet("tedavi_plani", new Kayit { ["plan_adi"] = "B" }, pid);
         Assert.Equal(2, app.Kalemler("tedavi_plani", pid).Count);
+        app.Sil("tedavi_plani", pid);
+        Assert.Equal(0, app.Db.DegerTam("SELECT COUNT(*) FROM `plan_kalem`"));
     }
 
     [Fact]
