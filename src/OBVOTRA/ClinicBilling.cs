@@ -81,7 +81,10 @@ public static class ClinicBilling
     }
 
     /// <summary>Kayıtta bu kaydetmede değişen alanlar (birleşik kayıt ile saklı satır karşılaştırılır).</summary>
-    private static IEnumerable<string> Degisen(Kayit k, Kayit eski) => k.Alanlar.Where(a => a != "id" && Metin(k[a]) != Metin(eski[a]));
+    private static IEnumerable<string> Degisen(Kayit k, Kayit eski) => k.Alanlar.Where(a => a != "id" && !Ayni(k[a], eski[a]));
+
+    private static bool Ayni(object? a, object? b)
+        => Metin(a) == Metin(b) || (a is decimal or double or long or int || b is decimal or double or long or int) && Cevir.Ondalik(a) == Cevir.Ondalik(b) && Metin(a).Length > 0;
 
     private static decimal Kur(Uygulama app, string doviz)
     {

@@ -123,7 +123,7 @@ public sealed class KuralTestleri : IDisposable
         Assert.Equal(-504m, app.Bul("tahsilat", iade)!.Ondalik("tutar_try"));
         Assert.Equal(-496m, ClinicBilling.HastaBakiye(app, hasta));
         app.Db.Sorgu("UPDATE `tahsilat` SET `hakedis_id` = 1 WHERE `id` = ?", iade);
-        app.Kaydet("tahsilat", new Kayit { ["belge_no"] = "IA-1" }, iade);
+        app.Kaydet("tahsilat", new Kayit { ["belge_no"] = "IA-1", ["tutar"] = 10.00m, ["doviz"] = "EUR" }, iade);
         Assert.Throws<Hata>(() => app.Kaydet("tahsilat", new Kayit { ["tutar"] = 5 }, iade));
     }
 }
