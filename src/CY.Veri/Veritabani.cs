@@ -108,24 +108,27 @@ public sealed class Veritabani : IDisposable
     public string AraIfadesi(string kolon) => kolon + " LIKE ? ESCAPE '\\'";
     public string AraDegeri(string? metin) => "%" + (metin ?? "").Trim().Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%";
 
+    /// <summary>Yazılacak sütunlar (şemadakiler) ve şemaya göre çevrilmiş değerleri.</summary>
+    private (List<string> Alanlar, List<object?> Degerler) Hazirla(string tablo, Kayit k)
+    {
+        var t = Sema?.Tablolar.GetValueOrDefault(tablo);
+        var alanlar = k.Alanlar.Where(a => a != "id" && (t is null || t.AlanVar(a))).ToList();
+        return (alanlar, alanlar.Select(a => t is null ? k[a] : t.Alan(a).Yazilacak(k[a])).ToList());
+    }
+
     /// <summary>Kancasız doğrudan güncelleme.</summary>
     public void Guncelle(string tablo, Kayit degerler, long id)
     {
-        var t = Sema?.Tablolar.GetValueOrDefault(tablo);
-        var alanlar = degerler.Alanlar.Where(a => a != "id" && (t is null || t.AlanVar(a))).ToList();
-        if (alanlar.Count == 0) return;
-        var p = alanlar.Select(a => t is null ? degerler[a] : t.Alan(a).Yazilacak(degerler[a])).Append(id);
-        Sorgu($"UPDATE `{tablo}` SET {string.Join(", ", alanlar.Select(a => $"`{a}` = ?"))} WHERE `id` = ?", p.ToArray());
+        var (alanlar, p) = Hazirla(tablo, degerler);
+        if (alanlar.Count > 0) Sorgu($"UPDATE `{tablo}` SET {string.Join(", ", alanlar.Select(a => $"`{a}` = ?"))} WHERE `id` = ?", p.Append(id).ToArray());
     }
 
     /// <summary>Kancasız doğrudan ekleme; yeni id'yi döner.</summary>
     public long Ekle(string tablo, Kayit degerler)
     {
-        var t = Sema?.Tablolar.GetValueOrDefault(tablo);
-        var alanlar = degerler.Alanlar.Where(a => a != "id" && (t is null || t.AlanVar(a))).ToList();
+        var (alanlar, p) = Hazirla(tablo, degerler);
         Sorgu(alanlar.Count == 0 ? $"INSERT INTO `{tablo}` DEFAULT VALUES"
-            : $"INSERT INTO `{tablo}` ({string.Join(", ", alanlar.Select(a => $"`{a}`"))}) VALUES ({string.Join(", ", alanlar.Select(_ => "?"))})",
-            alanlar.Select(a => t is null ? degerler[a] : t.Alan(a).Yazilacak(degerler[a])).ToArray());
+            : $"INSERT INTO `{tablo}` ({string.Join(", ", alanlar.Select(a => $"`{a}`"))}) VALUES ({string.Join(", ", alanlar.Select(_ => "?"))})", p.ToArray());
         return SonId();
     }
 

@@ -25,12 +25,10 @@ public static class ClinicBilling
         return m.Length is > 0 and <= 9 && m.All(char.IsAsciiDigit);
     }
 
-    public static string Gun(object? zaman) => Tarih(zaman)?.ToString("yyyy-MM-dd", Inv) ?? "";
+    public static string Gun(object? zaman) => Tr.Coz(zaman)?.ToString("yyyy-MM-dd", Inv) ?? "";
 
     public static string SaatDk(object? zaman)
-        => zaman is DateTime || Metin(zaman).Length >= 16 ? Tarih(zaman)?.ToString("HH:mm", Inv) ?? "" : "";
-
-    private static DateTime? Tarih(object? zaman) => Tr.Coz(zaman);
+        => zaman is DateTime || Metin(zaman).Length >= 16 ? Tr.Coz(zaman)?.ToString("HH:mm", Inv) ?? "" : "";
 
     private static string Zaman(DateTime t) => t.ToString("yyyy-MM-dd HH:mm:ss", Inv);
 
@@ -205,8 +203,8 @@ public static class ClinicBilling
     public static Kayit RandevuOnce(Kayit k, Kayit? eski, Uygulama app)
     {
         if (Cevir.Bos(k["hasta_id"]) || Cevir.Bos(k["hekim_id"])) throw new Hata("Randevu için hasta ve hekim seçin.");
-        var bas = Tarih(k["baslangic"]) ?? throw new Hata("Randevunun başlangıç zamanını girin.");
-        if (Cevir.Bos(k["sure_dk"])) k["sure_dk"] = Tarih(k["bitis"]) is DateTime b0 && b0 > bas ? (long)(b0 - bas).TotalMinutes : 30L;
+        var bas = Tr.Coz(k["baslangic"]) ?? throw new Hata("Randevunun başlangıç zamanını girin.");
+        if (Cevir.Bos(k["sure_dk"])) k["sure_dk"] = Tr.Coz(k["bitis"]) is DateTime b0 && b0 > bas ? (long)(b0 - bas).TotalMinutes : 30L;
         var bit = bas.AddMinutes(k.Tam("sure_dk"));
         k["baslangic"] = Zaman(bas);
         k["bitis"] = Zaman(bit);
@@ -431,7 +429,7 @@ public static class ClinicBilling
         if (eski is not null && SeansKilitli(app, eski) && (kalemler is not null || Degisen(k, eski).Any()))
             throw new Hata("Seans kaydı onaylı hakedişte; klinik alanlar değiştirilemez.");
         if (Cevir.Bos(k["hasta_id"]) || Cevir.Bos(k["hekim_id"])) throw new Hata("Seans için hasta ve hekim seçin.");
-        var tarih = Tarih(k["tarih"]) ?? Saat.Simdi;
+        var tarih = Tr.Coz(k["tarih"]) ?? Saat.Simdi;
         k["tarih"] = Zaman(tarih);
         if (kalemler is null) return k;
         foreach (var s in kalemler)
@@ -585,7 +583,7 @@ public static class ClinicBilling
     private static string Ozet(Kayit o)
     {
         string Deger(string a) => a.EndsWith("_id") || a == "sablon_surum" ? o.Tam(a).ToString(Inv)
-            : a == "imza_zamani" ? (Tarih(o[a]) is DateTime t ? Zaman(t) : "") : o.Metin(a);
+            : a == "imza_zamani" ? (Tr.Coz(o[a]) is DateTime t ? Zaman(t) : "") : o.Metin(a);
         return Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(string.Join("\n", OzetAlanlari.Select(a => a + "=" + Deger(a))))));
     }
 
@@ -614,7 +612,7 @@ public static class ClinicBilling
         k["sablon_surum"] = sablon.Tam("surum") > 0 ? sablon.Tam("surum") : 1;
         if (k.Metin("durum") != "imzalandi") return k;
         if (Metin(k["imzalayan_ad"]).Length == 0) k["imzalayan_ad"] = (hasta.Metin("ad") + " " + hasta.Metin("soyad")).Trim();
-        k["imza_zamani"] = Zaman(Tarih(k["imza_zamani"]) ?? Saat.Simdi);
+        k["imza_zamani"] = Zaman(Tr.Coz(k["imza_zamani"]) ?? Saat.Simdi);
         k["metin_anlik"] = OnamMetni(app, sablon, hasta, Satir(app, "hekim", k.Tam("hekim_id")), OnamKapsam(app, plan, sablon));
         k["sha256"] = Ozet(k);
         return k;
@@ -781,8 +779,8 @@ public static class ClinicBilling
         if (Cevir.Bos(k["doviz"])) k["doviz"] = "EUR";
         if (Kapali(k.Metin("asama"))) k["sonraki_takip"] = null;
         else if (Cevir.Bos(k["sonraki_takip"])) k["sonraki_takip"] = Tr.TarihEkle(k.Metin("tarih"), 2);
-        var varis = Tarih(k["varis_zamani"]);
-        var donus = Tarih(k["donus_zamani"]);
+        var varis = Tr.Coz(k["varis_zamani"]);
+        var donus = Tr.Coz(k["donus_zamani"]);
         if (varis is not null && donus < varis) throw new Hata("Dönüş zamanı varıştan önce olamaz.");
         if (!Cevir.Bos(k["otel_id"]))
         {
@@ -816,11 +814,11 @@ public static class ClinicBilling
     {
         var olaylar = new List<YolculukOlayi>();
         var uyarilar = new List<string>();
-        var varis = Tarih(talep["varis_zamani"]);
-        var donus = Tarih(talep["donus_zamani"]);
+        var varis = Tr.Coz(talep["varis_zamani"]);
+        var donus = Tr.Coz(talep["donus_zamani"]);
         string Firma(string alan) => Cevir.Bos(talep[alan]) ? "" : " · " + app.GorunumAdi("cari_firma", talep.Tam(alan));
-        var giris = Tarih(talep["otel_giris"]);
-        var cikis = Tarih(talep["otel_cikis"]);
+        var giris = Tr.Coz(talep["otel_giris"]);
+        var cikis = Tr.Coz(talep["otel_cikis"]);
         bool otel = !Cevir.Bos(talep["otel_id"]);
         if (varis is DateTime v)
         {
@@ -830,7 +828,7 @@ public static class ClinicBilling
                 foreach (var r in app.Db.Satirlar("SELECT * FROM `randevu` WHERE `hasta_id` = ? AND `durum` NOT IN ('iptal','gelmedi') AND `baslangic` >= ? AND `baslangic` <= ? ORDER BY `baslangic`",
                     talep.Tam("hasta_id"), Zaman(v.Date), Zaman(donus ?? v.AddDays(30))))
                 {
-                    var z = Tarih(r["baslangic"])!.Value;
+                    var z = Tr.Coz(r["baslangic"])!.Value;
                     olaylar.Add(new(z, "seans", "Seans · " + app.Goster("randevu", "tur", r["tur"]) + " · " + app.GorunumAdi("hekim", r.Tam("hekim_id"))));
                     if (z < v.AddMinutes(90)) uyarilar.Add("İlk seans varıştan önce/çok yakın: " + z.ToString("dd.MM HH:mm", Inv));
                     if (donus is DateTime d0 && z > d0.AddHours(-3)) uyarilar.Add("Seans dönüş transferinden sonra: " + z.ToString("dd.MM HH:mm", Inv));
