@@ -18,8 +18,6 @@ public sealed class Kayit
     }
 
     public IEnumerable<string> Alanlar => degerler.Keys;
-    public bool Var(string alan) => degerler.ContainsKey(alan);
-    public void Kaldir(string alan) => degerler.Remove(alan);
 
     public Kayit Kopya()
     {

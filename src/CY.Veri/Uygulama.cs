@@ -12,7 +12,6 @@ public sealed class Oturum(Sema sema)
     public string Ad => Kullanici?.Metin("ad_soyad") ?? "";
 
     public void Giris(Kayit kullanici) => Kullanici = kullanici;
-    public void Cikis() => Kullanici = null;
 
     public bool Izin(string varlik, string islem)
     {
