@@ -89,7 +89,7 @@ public static class AlanGirdisi
             {
                 var d = Tr.Coz(deger);
                 var t = Ui.Tarih(alan.Etiket, d, alan.Zorunlu);
-                var saat = new TextBox { Text = d?.ToString("HH:mm", Inv) ?? "09:00", Width = 64, Margin = new Thickness(6, 0, 0, 0), Padding = new Thickness(6, 4, 6, 4) };
+                var saat = new TextBox { Text = d?.ToString(d.Value.Second == 0 ? "HH:mm" : "HH:mm:ss", Inv) ?? "09:00", Width = 64, Margin = new Thickness(6, 0, 0, 0), Padding = new Thickness(6, 4, 6, 4) };
                 t.Children.Remove(t.Secici);
                 t.Children.Add(Ui.Yatay(0, t.Secici, saat));
                 return new(t, alan, () => t.Deger is DateTime g && TimeSpan.TryParse(saat.Text, Inv, out var ts)
@@ -102,7 +102,7 @@ public static class AlanGirdisi
             }
             case "fk":
             {
-                var ogeler = app.Db.KolonTam($"SELECT `id` FROM `{alan.Hedef}` ORDER BY `id` DESC LIMIT 1000")
+                var ogeler = app.Db.KolonTam($"SELECT `id` FROM `{alan.Hedef}` WHERE `id` = ? OR `id` IN (SELECT `id` FROM `{alan.Hedef}` ORDER BY `id` DESC LIMIT 1000)", Cevir.Bos(deger) ? null : Cevir.Tam(deger))
                     .Select(id => new SecimOgesi(id.ToString(Inv), app.GorunumAdi(alan.Hedef!, id))).OrderBy(o => o.Etiket, StringComparer.Create(Tr.Kultur, true));
                 var s = Ui.AramaliSecim(alan.Etiket, ogeler, Cevir.Bos(deger) ? null : m, "—");
                 return new(s, alan, () => s.SeciliDeger is { } d ? Cevir.Tam(d) : null);
