@@ -614,6 +614,8 @@ public static class ClinicBilling
         if (Metin(k["imzalayan_ad"]).Length == 0) k["imzalayan_ad"] = (hasta.Metin("ad") + " " + hasta.Metin("soyad")).Trim();
         k["imza_zamani"] = Zaman(Tr.Coz(k["imza_zamani"]) ?? Saat.Simdi);
         k["metin_anlik"] = OnamMetni(app, sablon, hasta, Satir(app, "hekim", k.Tam("hekim_id")), OnamKapsam(app, plan, sablon));
+        foreach (var bekleyen in app.Db.KolonTam("SELECT o.`id` FROM `onam` o JOIN `onam_sablon` s ON s.`id` = o.`sablon_id` " +
+            "WHERE o.`hasta_id` = ? AND o.`durum` = 'bekliyor' AND s.`kod` = ? AND o.`id` <> ?", hasta.Tam("id"), sablon.Metin("kod"), eski?.Id ?? 0)) app.Sil("onam", bekleyen);
         k["sha256"] = Ozet(k);
         return k;
     }
@@ -723,6 +725,9 @@ public static class ClinicBilling
         if (Cevir.Bos(k["baz"])) k["baz"] = hekim["hakedis_bazi"];
         if (Cevir.Bos(k["sabit_ucret"])) k["sabit_ucret"] = hekim["sabit_ucret"];
         string yeni = k.Metin("durum"), onceki = eski?.Metin("durum") ?? "";
+        if (app.Kimlik.Kullanici is not null && !Yonetici(app) && (eski is null || eski.Tam("hekim_id") != KullaniciHekimId(app) || kalemler is not null
+            || Degisen(k, eski).Any(a => a is not ("durum" or "not")) || (onceki, yeni) is not (("hekim_onayinda", "onaylandi") or ("hekim_onayinda", "taslak"))))
+            throw new Hata(eski is null ? "Hakediş taslağını yalnızca yönetici oluşturur." : "Bu işlem için yetkiniz yok ya da hakediş uygun durumda değil.");
         if (onceki is "onaylandi" or "odendi")
         {
             if (kalemler is not null || Degisen(k, eski!).Any(a => a != "durum") || yeni != onceki && !(onceki == "onaylandi" && yeni == "odendi"))

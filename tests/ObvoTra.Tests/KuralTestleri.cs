@@ -99,8 +99,11 @@ public sealed class KuralTestleri : IDisposable
     {
         long hasta = app.Kaydet("hasta", new Kayit { ["ad"] = "Ece", ["soyad"] = "Tan" });
         long hekim = app.Kaydet("hekim", new Kayit { ["ad_soyad"] = "Dt. Seans" });
-        long en = app.Db.DegerTam("SELECT `id` FROM `onam_sablon` WHERE `kod` = 'GENEL' AND `dil` = 'en'");
-        app.Kaydet("onam", new Kayit { ["hasta_id"] = hasta, ["sablon_id"] = en, ["durum"] = "imzalandi", ["imza_zamani"] = Gun(-1) + " 10:00:00" });
+        long Sablon(string kod, string dil) => app.Db.DegerTam("SELECT `id` FROM `onam_sablon` WHERE `kod` = ? AND `dil` = ?", kod, dil);
+        long bekleyen = app.Kaydet("onam", new Kayit { ["hasta_id"] = hasta, ["sablon_id"] = Sablon("GENEL", "tr") });
+        long baska = app.Kaydet("onam", new Kayit { ["hasta_id"] = hasta, ["sablon_id"] = Sablon("KVKK", "tr") });
+        app.Kaydet("onam", new Kayit { ["hasta_id"] = hasta, ["sablon_id"] = Sablon("GENEL", "en"), ["durum"] = "imzalandi", ["imza_zamani"] = Gun(-1) + " 10:00:00" });
+        Assert.Equal((false, true), (app.Bul("onam", bekleyen) is not null, app.Bul("onam", baska) is not null));
         app.Kaydet("seans", new Kayit { ["hasta_id"] = hasta, ["hekim_id"] = hekim }, null, new[]
         {
             new Kayit { ["islem_id"] = Islem("KD1"), ["dis_no"] = "26", ["yuzeyler"] = new[] { "O", "M", "X" }, ["tamamlandi"] = 1 },
@@ -111,6 +114,24 @@ public sealed class KuralTestleri : IDisposable
         Assert.Equal(Tr.TarihEkle(Tr.Bugun(), 12, "month"), h.Metin("sonraki_kontrol"));
         Assert.Equal("M,O", app.Db.DegerMetin("SELECT `yuzeyler` FROM `seans_kalem` WHERE `islem_id` = ?", Islem("KD1")));
         Assert.Equal(3350m, ClinicBilling.HastaBakiye(app, hasta));
+    }
+
+    [Fact]
+    public void Hekim_hakedis_olusturamaz_yalniz_kendisininkini_onaylar_ya_da_itiraz_eder()
+    {
+        long ben = app.Kaydet("hekim", new Kayit { ["ad_soyad"] = "Dt. Ben", ["kullanici_id"] = 7L }), oteki = app.Kaydet("hekim", new Kayit { ["ad_soyad"] = "Dt. Öteki" });
+        Kayit Yeni(long hekim, string durum = "taslak") => new() { ["hekim_id"] = hekim, ["donem_bas"] = Tr.AyBasi(), ["donem_bit"] = Tr.Bugun(), ["durum"] = durum };
+        long benim = app.Kaydet("hakedis", Yeni(ben, "hekim_onayinda")), onunki = app.Kaydet("hakedis", Yeni(oteki, "hekim_onayinda")), taslak = app.Kaydet("hakedis", Yeni(ben));
+        Kullanici("hekim");
+        var odendi = Yeni(ben, "odendi");
+        odendi["avans_mahsup"] = -500;
+        Assert.Equal("Hakediş taslağını yalnızca yönetici oluşturur.", Assert.Throws<Hata>(() => app.Kaydet("hakedis", odendi)).Message);
+        Assert.Throws<Hata>(() => app.Kaydet("hakedis", new Kayit { ["durum"] = "hekim_onayinda" }, taslak));
+        Assert.Throws<Hata>(() => app.Kaydet("hakedis", new Kayit { ["durum"] = "onaylandi" }, onunki));
+        Assert.Throws<Hata>(() => app.Kaydet("hakedis", new Kayit { ["durum"] = "onaylandi", ["avans_mahsup"] = -500 }, benim));
+        Assert.Throws<Hata>(() => app.Kaydet("hakedis", new Kayit { ["durum"] = "onaylandi" }, benim, new List<Kayit>()));
+        app.Kaydet("hakedis", new Kayit { ["durum"] = "onaylandi" }, benim);
+        Assert.Throws<Hata>(() => app.Kaydet("hakedis", new Kayit { ["durum"] = "odendi" }, benim));
     }
 
     [Fact]
