@@ -38,7 +38,7 @@ public class SayiAlani : StackPanel
 
     public decimal? Deger
     {
-        get => Kutu.Text.Trim().Length == 0 ? null : Cevir.Ondalik(Kutu.Text);
+        get => Kutu.Text.Trim().Length == 0 ? null : Cevir.Ondalik(SabitBasamak && System.Text.RegularExpressions.Regex.IsMatch(Kutu.Text, @"^\s*-?\d{1,3}(\.\d{3})+\s*$") ? Kutu.Text.Replace(".", "") : Kutu.Text);
         set => Kutu.Text = value is null ? "" : SabitBasamak ? value.Value.ToString("N" + Basamak, Tr.Kultur) : Tr.SayiKisa(value, Basamak);
     }
 }
@@ -92,7 +92,7 @@ public static class AlanGirdisi
                 var saat = new TextBox { Text = d?.ToString(d.Value.Second == 0 ? "HH:mm" : "HH:mm:ss", Inv) ?? "09:00", Width = 64, Margin = new Thickness(6, 0, 0, 0), Padding = new Thickness(6, 4, 6, 4) };
                 t.Children.Remove(t.Secici);
                 t.Children.Add(Ui.Yatay(0, t.Secici, saat));
-                return new(t, alan, () => t.Deger is DateTime g && TimeSpan.TryParse(saat.Text, Inv, out var ts)
+                return new(t, alan, () => t.Deger is DateTime g && TimeSpan.TryParseExact(saat.Text.Trim(), new[] { @"h\:mm", @"h\:mm\:ss", "%h" }, Inv, out var ts)
                     ? g.Date.Add(ts).ToString("yyyy-MM-dd HH:mm:ss", Inv) : t.Deger?.ToString("yyyy-MM-dd 00:00:00", Inv));
             }
             case "secim":

@@ -502,10 +502,12 @@ public static class ClinicBilling
             app.Db.Guncelle("seans_kalem", new Kayit { ["plan_kalem_id"] = pkId }, s.Id);
             s["plan_kalem_id"] = pkId;
         }
-        foreach (var pk in satirlar.Select(s => s.Tam("plan_kalem_id")).Distinct())
+        foreach (var pk in satirlar.Select(s => s.Tam("plan_kalem_id")).Concat(app.Db.KolonTam("SELECT pk.`id` FROM `plan_kalem` pk JOIN `tedavi_plani` p ON p.`id` = pk.`tedavi_plani_id` " +
+            "WHERE p.`hasta_id` = ? AND pk.`durum` IN ('yapildi','yapiliyor')", hastaId)).Distinct())
         {
             PlanKalemDurumYenile(app, pk, 0);
             planlar.Add(app.Db.DegerTam("SELECT `tedavi_plani_id` FROM `plan_kalem` WHERE `id` = ?", pk));
+            app.Db.Sorgu("DELETE FROM `plan_kalem` WHERE `id` = ? AND `ucretlendirilmemis` = 1 AND `id` NOT IN (SELECT `plan_kalem_id` FROM `seans_kalem` WHERE `plan_kalem_id` IS NOT NULL)", pk);
         }
         foreach (var p in planlar) PlanYenile(app, p);
         var hasta = Satir(app, "hasta", hastaId);

@@ -104,7 +104,7 @@ public sealed class KuralTestleri : IDisposable
         long baska = app.Kaydet("onam", new Kayit { ["hasta_id"] = hasta, ["sablon_id"] = Sablon("KVKK", "tr") });
         app.Kaydet("onam", new Kayit { ["hasta_id"] = hasta, ["sablon_id"] = Sablon("GENEL", "en"), ["durum"] = "imzalandi", ["imza_zamani"] = Gun(-1) + " 10:00:00" });
         Assert.Equal((false, true), (app.Bul("onam", bekleyen) is not null, app.Bul("onam", baska) is not null));
-        app.Kaydet("seans", new Kayit { ["hasta_id"] = hasta, ["hekim_id"] = hekim }, null, new[]
+        long seans = app.Kaydet("seans", new Kayit { ["hasta_id"] = hasta, ["hekim_id"] = hekim }, null, new[]
         {
             new Kayit { ["islem_id"] = Islem("KD1"), ["dis_no"] = "26", ["yuzeyler"] = new[] { "O", "M", "X" }, ["tamamlandi"] = 1 },
             new Kayit { ["islem_id"] = Islem("PER"), ["dis_no"] = "26", ["tamamlandi"] = 1 },
@@ -114,6 +114,8 @@ public sealed class KuralTestleri : IDisposable
         Assert.Equal(Tr.TarihEkle(Tr.Bugun(), 12, "month"), h.Metin("sonraki_kontrol"));
         Assert.Equal("M,O", app.Db.DegerMetin("SELECT `yuzeyler` FROM `seans_kalem` WHERE `islem_id` = ?", Islem("KD1")));
         Assert.Equal(3350m, ClinicBilling.HastaBakiye(app, hasta));
+        app.Kaydet("seans", new Kayit(), seans, app.Kalemler("seans", seans).Where(s => s.Tam("islem_id") == Islem("KD1")));
+        Assert.Equal((3000m, 1L), (ClinicBilling.HastaBakiye(app, hasta), app.Db.DegerTam("SELECT COUNT(*) FROM `plan_kalem`")));
     }
 
     [Fact]

@@ -111,7 +111,7 @@ public static class DisSemasiSayfasi
                 List<Kayit> satirlar;
                 if (!disIslemi)
                 {
-                    satirlar = new List<Kayit> { new Kayit { ["ziyaret_no"] = Cevir.Tam(ziyaretG ?? 1), ["islem_id"] = islemK.Id, ["adet"] = Cevir.Tam(adetG ?? 1), ["durum"] = "planlandi" } };
+                    satirlar = new List<Kayit> { new Kayit { ["ziyaret_no"] = Cevir.Tam(ziyaretG ?? 1), ["islem_id"] = islemK.Id, ["adet"] = Cevir.Tam(adetG ?? 1), ["indirim"] = Math.Clamp(indirimG ?? 0, 0, 100), ["durum"] = "planlandi" } };
                 }
                 else
                 {
