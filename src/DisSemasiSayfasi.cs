@@ -103,22 +103,22 @@ public static class DisSemasiSayfasi
             {
                 if (!planYaz) throw new Hata("Tedavi planı oluşturma yetkiniz yok.");
                 if (!Cevir.SayisalMi(islemSecim)) throw new Hata("Bir işlem seçin.");
-                var islemK = app.Bul("islem", Cevir.Tam(islemSecim)) ?? throw new Hata("Seçilen işlem artık kullanılmıyor.");
+                var islem = app.Bul("islem", Cevir.Tam(islemSecim)) ?? throw new Hata("Seçilen işlem artık kullanılmıyor.");
                 var dis = secili.Where(kalici.Contains).ToList();
-                bool disIslemi = islemK.Metin("uygulama") is "dis" or "yuzey";
+                bool disIslemi = islem.Metin("uygulama") is "dis" or "yuzey";
                 var mevcut = plan != null ? app.Kalemler("tedavi_plani", plan.Id) : new List<Kayit>();
 
                 List<Kayit> satirlar;
                 if (!disIslemi)
                 {
-                    satirlar = new List<Kayit> { new Kayit { ["ziyaret_no"] = Cevir.Tam(ziyaretG ?? 1), ["islem_id"] = islemK.Id, ["adet"] = Cevir.Tam(adetG ?? 1), ["indirim"] = Math.Clamp(indirimG ?? 0, 0, 100), ["durum"] = "planlandi" } };
+                    satirlar = new List<Kayit> { new Kayit { ["ziyaret_no"] = Cevir.Tam(ziyaretG ?? 1), ["islem_id"] = islem.Id, ["adet"] = Cevir.Tam(adetG ?? 1), ["indirim"] = Math.Clamp(indirimG ?? 0, 0, 100), ["durum"] = "planlandi" } };
                 }
                 else
                 {
                     if (dis.Count == 0) throw new Hata("Diş şeması üzerinden bir veya daha fazla diş seçin (diş dışı işlemler için seçimi boşaltın).");
                     long ziyaret = Cevir.Tam(ziyaretG ?? 1);
                     decimal indirim = Math.Clamp(indirimG ?? 0, 0, 100);
-                    string gerekliMetin = islemK.Metin("yuzey_gerekli");
+                    string gerekliMetin = islem.Metin("yuzey_gerekli");
                     var yuzeyler = (yuzeySecim.Count > 0 ? yuzeySecim : gerekliMetin.Split(',', StringSplitOptions.RemoveEmptyEntries))
                         .Where(ClinicBilling.GecerliYuzey).Distinct().ToList();
                     if (gerekliMetin.Length > 0)
@@ -128,8 +128,8 @@ public static class DisSemasiSayfasi
                     }
                     yuzeyler.Sort(StringComparer.Ordinal);
                     string yuzeyMetin = string.Join(",", yuzeyler);
-                    satirlar = dis.Where(d => !mevcut.Any(m => m.Metin("dis_no") == d && m.Tam("islem_id") == islemK.Id && m.Metin("yuzeyler") == yuzeyMetin && m.Metin("durum") != "iptal"))
-                        .Select(d => new Kayit { ["ziyaret_no"] = ziyaret, ["dis_no"] = d, ["yuzeyler"] = yuzeyMetin, ["islem_id"] = islemK.Id, ["adet"] = 1, ["indirim"] = indirim, ["durum"] = "planlandi" }).ToList();
+                    satirlar = dis.Where(d => !mevcut.Any(m => m.Metin("dis_no") == d && m.Tam("islem_id") == islem.Id && m.Metin("yuzeyler") == yuzeyMetin && m.Metin("durum") != "iptal"))
+                        .Select(d => new Kayit { ["ziyaret_no"] = ziyaret, ["dis_no"] = d, ["yuzeyler"] = yuzeyMetin, ["islem_id"] = islem.Id, ["adet"] = 1, ["indirim"] = indirim, ["durum"] = "planlandi" }).ToList();
                     if (satirlar.Count == 0) throw new Hata("Seçili dişlere bu işlem zaten eklenmiş.");
                 }
 
@@ -140,11 +140,11 @@ public static class DisSemasiSayfasi
                         app.Kaydet("tedavi_plani", new Kayit(), plan.Id, mevcut.Concat(satirlar).ToList());
                         return plan.Id;
                     }
-                    object hekim = Cevir.Bos(hasta!["sorumlu_hekim_id"]) ? (object?)ClinicBilling.KullaniciHekimId(app) ?? app.Db.DegerTam("SELECT `id` FROM `hekim` WHERE `aktif` = 1 ORDER BY `id` LIMIT 1") : hasta["sorumlu_hekim_id"];
+                    object hekim = Cevir.Bos(hasta["sorumlu_hekim_id"]) ? ClinicBilling.KullaniciHekimId(app) ?? app.Db.DegerTam("SELECT `id` FROM `hekim` WHERE `aktif` = 1 ORDER BY `id` LIMIT 1") : hasta["sorumlu_hekim_id"];
                     return app.Kaydet("tedavi_plani", new Kayit
                     {
                         ["hasta_id"] = hastaId, ["hekim_id"] = hekim, ["tarih"] = Tr.Bugun(),
-                        ["plan_adi"] = "Plan " + (char)(65 + Math.Min(25, planlar.Count)),
+                        ["plan_adi"] = "Plan " + (char)('A' + Math.Min(25, planlar.Count)),
                         ["doviz"] = hasta.Metin("hasta_turu") == "turist" ? "EUR" : "TRY",
                         ["durum"] = "taslak"
                     }, null, satirlar);
@@ -161,7 +161,7 @@ public static class DisSemasiSayfasi
             if (GrArayuz.Dene(app, () =>
             {
                 if (!planYaz) throw new Hata("Tedavi planı oluşturma yetkiniz yok.");
-                var tum = app.Kalemler("tedavi_plani", plan!.Id);
+                var tum = app.Kalemler("tedavi_plani", plan.Id);
                 var kalan = tum.Where(m => m.Id != silId).ToList();
                 if (kalan.Count == tum.Count) throw new Hata("Kalem bulunamadı.");
                 if (kalan.Count == 0) throw new Hata("Plandaki son kalem silinemez; planı iptal edin.");
@@ -178,17 +178,17 @@ public static class DisSemasiSayfasi
             if (!GrArayuz.Dene(app, () =>
             {
                 if (!planYaz) throw new Hata("Tedavi planı oluşturma yetkiniz yok.");
-                var kaynak = plan!;
-                var kalemInf = app.Kalemler("tedavi_plani", kaynak.Id).Where(m => m.Metin("durum") != "iptal")
+                var kaynak = plan;
+                var kopyaKalemler = app.Kalemler("tedavi_plani", kaynak.Id).Where(m => m.Metin("durum") != "iptal")
                     .Select(m => new Kayit { ["ziyaret_no"] = m["ziyaret_no"], ["dis_no"] = m["dis_no"], ["yuzeyler"] = m["yuzeyler"], ["islem_id"] = m["islem_id"], ["adet"] = m["adet"], ["birim_fiyat"] = m["birim_fiyat"], ["indirim"] = m["indirim"], ["durum"] = "planlandi" }).ToList();
                 yeni = app.Kaydet("tedavi_plani", new Kayit
                 {
                     ["hasta_id"] = hastaId, ["talep_id"] = kaynak["talep_id"], ["hekim_id"] = kaynak["hekim_id"],
                     ["tarih"] = Tr.Bugun(),
-                    ["plan_adi"] = "Plan " + (char)(65 + Math.Min(25, planlar.Count)) + " (" + (Cevir.Bos(kaynak["plan_adi"]) ? kaynak.Metin("plan_no") : kaynak.Metin("plan_adi")) + " kopyası)",
+                    ["plan_adi"] = "Plan " + (char)('A' + Math.Min(25, planlar.Count)) + " (" + (Cevir.Bos(kaynak["plan_adi"]) ? kaynak.Metin("plan_no") : kaynak.Metin("plan_adi")) + " kopyası)",
                     ["dil"] = kaynak["dil"], ["doviz"] = kaynak["doviz"], ["indirim_orani"] = kaynak["indirim_orani"],
                     ["durum"] = "taslak"
-                }, null, kalemInf.Count > 0 ? kalemInf : null);
+                }, null, kopyaKalemler.Count > 0 ? kopyaKalemler : null);
                 app.Bildir("basari", "Alternatif plan oluşturuldu.");
             }))
                 return;
@@ -201,7 +201,7 @@ public static class DisSemasiSayfasi
             if (GrArayuz.Dene(app, () =>
             {
                 if (!planYaz) throw new Hata("Tedavi planı oluşturma yetkiniz yok.");
-                app.Kaydet("tedavi_plani", new Kayit { ["durum"] = islem }, plan!.Id);
+                app.Kaydet("tedavi_plani", new Kayit { ["durum"] = islem }, plan.Id);
                 app.Bildir("basari", islem == "kabul" ? "Plan kabul edildi; ödeme planı ve taksitler oluşturuldu." : "Plan sunuldu olarak işaretlendi; kur sabitlendi.");
             }))
                 KayitIslemleri.Duyur("tedavi_plani", 0);
@@ -213,10 +213,10 @@ public static class DisSemasiSayfasi
         UIElement ToothTile(int no)
         {
             string d = no.ToString(Inv);
-            var sema2 = sema.TryGetValue(d, out var dv) ? dv : string.Empty;
+            var disDurumu = sema.TryGetValue(d, out var kayitli) ? kayitli : string.Empty;
             var plandaki = planli.TryGetValue(d, out var lst) ? lst : new List<(string islem, string durum)>();
             bool bekleyen = plandaki.Any(x => x.durum != "yapildi");
-            string durumAdi = sema2.Length > 0 ? ClinicBilling.SemaDurumAdi(sema2) : string.Empty;
+            string durumAdi = disDurumu.Length > 0 ? ClinicBilling.SemaDurumAdi(disDurumu) : string.Empty;
             string planAdi = string.Join(" ", plandaki.Select(x => x.islem).Distinct());
             var ic = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center };
             var numara = Ui.Yazi(d, false, 13, true);
@@ -232,7 +232,7 @@ public static class DisSemasiSayfasi
                 planYazi.HorizontalAlignment = HorizontalAlignment.Center;
                 ic.Children.Add(planYazi);
             }
-            string zemin = sema2 switch { "dolgu" or "kanal" or "kopru" or "kron" or "implant" or "implant_kron" or "veneer" or "protez" => "InfoLightBrush", "curuk" => "WarnLightBrush", "gomulu" => "PurpleLightBrush", "eksik" => "CardAltBrush", _ => "CardBrush" };
+            string zemin = disDurumu switch { "dolgu" or "kanal" or "kopru" or "kron" or "implant" or "implant_kron" or "veneer" or "protez" => "InfoLightBrush", "curuk" => "WarnLightBrush", "gomulu" => "PurpleLightBrush", "eksik" => "CardAltBrush", _ => "CardBrush" };
             string? alt = bekleyen ? "DangerBrush" : yapilan.Contains(d) ? "OkBrush" : null;
             var kutu = new Border
             {
@@ -241,7 +241,7 @@ public static class DisSemasiSayfasi
                 BorderThickness = new Thickness(1, 1, 1, alt != null ? 4 : 1),
                 ToolTip = d + (durumAdi.Length > 0 ? " · " + durumAdi : string.Empty) + (planAdi.Length > 0 ? " · plan: " + planAdi : string.Empty)
             };
-            if (sema2 == "eksik") ic.Opacity = 0.6;
+            if (disDurumu == "eksik") ic.Opacity = 0.6;
             kutu.SetResourceReference(Border.BackgroundProperty, zemin);
             void UpdateVisual()
             {
@@ -265,17 +265,17 @@ public static class DisSemasiSayfasi
             izgara.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             izgara.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(14) });
             izgara.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            var ic = new StackPanel { Orientation = Orientation.Horizontal };
-            foreach (int i in sol) ic.Children.Add(ToothTile(i));
-            var ic2 = new StackPanel { Orientation = Orientation.Horizontal };
-            foreach (int i in sag) ic2.Children.Add(ToothTile(i));
+            var solDisler = new StackPanel { Orientation = Orientation.Horizontal };
+            foreach (int i in sol) solDisler.Children.Add(ToothTile(i));
+            var sagDisler = new StackPanel { Orientation = Orientation.Horizontal };
+            foreach (int i in sag) sagDisler.Children.Add(ToothTile(i));
             var orta = new Border { Width = 2, Margin = new Thickness(6, 4, 6, 4) };
             orta.SetResourceReference(Border.BackgroundProperty, "LineStrongBrush");
             Grid.SetColumn(orta, 1);
-            Grid.SetColumn(ic2, 2);
-            izgara.Children.Add(ic);
+            Grid.SetColumn(sagDisler, 2);
+            izgara.Children.Add(solDisler);
             izgara.Children.Add(orta);
-            izgara.Children.Add(ic2);
+            izgara.Children.Add(sagDisler);
             return izgara;
         }
 
@@ -296,18 +296,17 @@ public static class DisSemasiSayfasi
         var sutDugme = Ui.Buton(sut ? "Süt dişlerini gizle" : "Süt dişlerini göster (karma dişlenme)", "baglanti", null, () => Reload(CurrentPlanKey(), !sut));
         gosterge.Children.Add(sutDugme);
 
-        var icerik2 = Ui.Dikey(16, GrArayuz.HastaBandi(app, hasta));
+        var icerik = Ui.Dikey(16, GrArayuz.HastaBandi(app, hasta));
 
         // ---- Tedavi planları ----
         (string, bool, Action) PlanOption(Kayit p)
         {
-            long pid = p.Id;
             string etiket = (Cevir.Bos(p["plan_adi"]) ? p.Metin("plan_no") : p.Metin("plan_adi")) + " · " + app.Goster("tedavi_plani", "durum", p["durum"]);
-            return (etiket, plan != null && plan.Id == pid, () => Reload(pid));
+            return (etiket, plan != null && plan.Id == p.Id, () => Reload(p.Id));
         }
         var secenekler = planlar.Select(PlanOption).ToList();
         if (planYaz) secenekler.Add(("+ Yeni plan", plan == null, new Action(() => Reload("yeni"))));
-        if (secenekler.Count > 0) icerik2.Children.Add(Ui.YatayKaydirici(Ui.Segment(secenekler)));
+        if (secenekler.Count > 0) icerik.Children.Add(Ui.YatayKaydirici(Ui.Segment(secenekler)));
 
         // ---- İşlem ekleme ve durum işaretleme ----
         var ustAksiyon = new WrapPanel();
@@ -333,7 +332,7 @@ public static class DisSemasiSayfasi
             ekleKutusu.Margin = new Thickness(0, 0, 24, 8);
             ustAksiyon.Children.Add(ekleKutusu);
         }
-        if (app.Kimlik.Izin("seans", "yaz") | planYaz)
+        if (app.Kimlik.Izin("seans", "yaz") || planYaz)
         {
             var durumSecim = Ui.Secim("Durum", ClinicBilling.SemaDurumlari, ClinicBilling.SemaDurumlari[0].Key);
             var dugmeDurum = Ui.Buton("Seçili dişlere uygula", "ikincil", "duzenle", () => ApplyStatus(durumSecim.SeciliDeger));
@@ -343,7 +342,7 @@ public static class DisSemasiSayfasi
             ustAksiyon.Children.Add(durumKutusu);
         }
         var dugmeHasta = Ui.Buton("Hasta kartı", "baglanti", "kullanici", () => Gezgin.Ac("hasta", hastaId));
-        icerik2.Children.Add(Ui.Kart(Ui.Dikey(12, Ui.YatayKaydirici(disler), gosterge, ustAksiyon),
+        icerik.Children.Add(Ui.Kart(Ui.Dikey(12, Ui.YatayKaydirici(disler), gosterge, ustAksiyon),
             "Diş şeması — " + hasta.Metin("ad") + " " + hasta.Metin("soyad"), dugmeHasta));
 
         // ---- Plan ----
@@ -356,14 +355,13 @@ public static class DisSemasiSayfasi
                 satirlar.Add(new object?[] { Ui.Kalin(ziyaretG.Key.ToString(Inv) + ". ziyaret"), null, null, null, null, null, null });
                 foreach (var k in ziyaretG)
                 {
-                    long kid = k.Id;
                     var islemGorunum = Ui.Yatay(6, Ui.Yazi(app.GorunumAdi("islem", k.Tam("islem_id")), false, 13, false, true));
                     if (!Cevir.Bos(k["ucretlendirilmemis"])) islemGorunum.Children.Add(Ui.Rozet("Plansız", "turuncu"));
                     string birimM = ClinicBilling.Para(k["birim_fiyat"], doviz) + (k.Ondalik("indirim") > 0 ? " −%" + Tr.SayiKisa(k["indirim"], 4) : string.Empty);
                     satirlar.Add(new object?[] { Ui.IkiSatir(Cevir.Bos(k["dis_no"]) ? "—" : app.Goster("plan_kalem", "dis_no", k["dis_no"]),
                         Cevir.Bos(k["yuzeyler"]) ? null : k.Metin("yuzeyler").Replace(",", string.Empty, StringComparison.Ordinal)), islemGorunum, k.Metin("adet"),
                         birimM, ClinicBilling.Para(k["tutar"], doviz), Ui.SecimRozeti(app, "plan_kalem", "durum", k["durum"]),
-                        planYaz && k.Metin("durum") == "planlandi" ? Ui.SimgeButon("sil", "Kalemi çıkar", () => RemoveItem(kid)) : null });
+                        planYaz && k.Metin("durum") == "planlandi" ? Ui.SimgeButon("sil", "Kalemi çıkar", () => RemoveItem(k.Id)) : null });
                 }
             }
             bool onayda = plan.Metin("onay_durumu") == "onay_bekliyor";
@@ -389,10 +387,10 @@ public static class DisSemasiSayfasi
                 dugmeleri.Add(Ui.Buton("Alternatif olarak kopyala", "hayalet", "kopyala", DuplicatePlan));
             }
             var tablo = Ui.Tablo(new[] { new TabloSutunu("Diş"), new TabloSutunu("İşlem", false, "3*"), new TabloSutunu("Adet", true), new TabloSutunu("Birim", true), new TabloSutunu("Tutar", true), new TabloSutunu("Durum"), new TabloSutunu(string.Empty, genislik: "40") }, satirlar, bosMetin: "Plan boş.");
-            icerik2.Children.Add(Ui.Kart(Ui.Dikey(14, olcu, GrArayuz.Denge(plan), tablo, GrArayuz.Dugmeler(dugmeleri)), (Cevir.Bos(plan["plan_adi"]) ? "Plan" : plan.Metin("plan_adi")) + " · " + plan.Metin("plan_no") + " · " + doviz));
+            icerik.Children.Add(Ui.Kart(Ui.Dikey(14, olcu, GrArayuz.Denge(plan), tablo, GrArayuz.Dugmeler(dugmeleri)), (Cevir.Bos(plan["plan_adi"]) ? "Plan" : plan.Metin("plan_adi")) + " · " + plan.Metin("plan_no") + " · " + doviz));
         }
 
-        return new SayfaIcerigi(icerik2, null) { AltBaslik = "Dişleri seçin; işlem ekleyin ya da mevcut durumu işaretleyin. Renk: mavi mevcut durum, kırmızı planlanan, yeşil yapılan." };
+        return new SayfaIcerigi(icerik) { AltBaslik = "Dişleri seçin; işlem ekleyin ya da mevcut durumu işaretleyin. Renk: mavi mevcut durum, kırmızı planlanan, yeşil yapılan." };
     }
 
     internal static UIElement LegendChip(string zemin, string? alt, string metin)

@@ -28,10 +28,10 @@ public static class HakedisHesapSayfasi
         var varsayilanBas = ayBasi.AddMonths(-1);
         var bas = Alan.TarihCoz(ClinicBilling.Metin(b.Al("bas")))
                   ?? varsayilanBas.ToString("yyyy-MM-dd", Inv);
-        var basKesim = DateTime.ParseExact(bas, "yyyy-MM-dd", Inv);
+        var basTarihi = DateTime.ParseExact(bas, "yyyy-MM-dd", Inv);
         var bit = Alan.TarihCoz(ClinicBilling.Metin(b.Al("bit")))
-                  ?? new DateTime(basKesim.Year, basKesim.Month,
-                         DateTime.DaysInMonth(basKesim.Year, basKesim.Month)).ToString("yyyy-MM-dd", Inv);
+                  ?? new DateTime(basTarihi.Year, basTarihi.Month,
+                         DateTime.DaysInMonth(basTarihi.Year, basTarihi.Month)).ToString("yyyy-MM-dd", Inv);
         if (string.CompareOrdinal(bit, bas) < 0) (bas, bit) = (bit, bas);
         long secilenHekim = Cevir.SayisalMi(ClinicBilling.Metin(b.Al("hekim"))) ? Cevir.Tam(ClinicBilling.Metin(b.Al("hekim"))) : 0;
 
@@ -43,23 +43,23 @@ public static class HakedisHesapSayfasi
                     + "Tanımlar › Hekimler ekranında \"Program kullanıcısı\" alanını doldurmalı."));
             var hk = ClinicBilling.Satir(app, "hekim", benim.Value);
             var kaynaklar = ClinicBilling.HakedisHesapla(app, hk, Tr.AyBasi(), Tr.Bugun());
-            var bruttoBu = kaynaklar.Sum(s => s.Ondalik("brut"));
+            var brutBu = kaynaklar.Sum(s => s.Ondalik("brut"));
             var netBu = kaynaklar.Sum(ClinicBilling.SatirNet);
             var hakedisBu = kaynaklar.Sum(s => ClinicBilling.SatirNet(s) * s.Ondalik("oran") / 100m);
-            var sayfa1 = Ui.Dikey(16,
+            var sayfa = Ui.Dikey(16,
                 Ui.Izgara(new[]
                 {
-                    Ui.Istatistik("Bu ay brüt (tahmini)", Tr.ParaBicim(bruttoBu), "para", "mavi",
+                    Ui.Istatistik("Bu ay brüt (tahmini)", Tr.ParaBicim(brutBu), "para", "mavi",
                         $"{kaynaklar.Count} kaynak kayıt"),
                     Ui.Istatistik("Net baz", Tr.ParaBicim(netBu), "hesap", "turkuaz",
                         "Lab / malzeme / POS düşülmüş"),
                     Ui.Istatistik("Hakediş (tahmini)", Tr.ParaBicim(hakedisBu), "cuzdan", "yesil",
                         app.Goster("hekim", "hakedis_bazi", hk["hakedis_bazi"]) + " bazında"),
                 }, 3, 16, 200),
-                Ui.Kart(BuildPaymentTable(app.Listele("hakedis", new Kosul { ["hekim_id"] = benim.Value },
+                Ui.Kart(HakedisTablosu(app.Listele("hakedis", new Kosul { ["hekim_id"] = benim.Value },
                     "donem_bit DESC", 24)),
                     "Hakediş dökümlerim"));
-            return new SayfaIcerigi(sayfa1)
+            return new SayfaIcerigi(sayfa)
             {
                 AltBaslik = "Yalnızca kendi hakedişinizi görürsünüz; "
                           + "\"Hekim onayında\" olan dökümü onaylayın ya da gerekçeyle itiraz edin."
@@ -67,7 +67,7 @@ public static class HakedisHesapSayfasi
         }
 
         var hekimler = app.Listele("hekim", new Kosul { ["aktif"] = 1 }, "ad_soyad ASC");
-        var basGirdi = Ui.Tarih(null, basKesim, false);
+        var basGirdi = Ui.Tarih(null, basTarihi, false);
         basGirdi.Width = 150;
         var bitGirdi = Ui.Tarih(null, DateTime.ParseExact(bit, "yyyy-MM-dd", Inv), false);
         bitGirdi.Width = 150;
@@ -87,8 +87,8 @@ public static class HakedisHesapSayfasi
                 b.Parametreler.Clear();
                 b.Parametreler["bas"] = basGirdi.Deger?.ToString("yyyy-MM-dd", Inv) ?? bas;
                 b.Parametreler["bit"] = bitGirdi.Deger?.ToString("yyyy-MM-dd", Inv) ?? bit;
-                if (!string.IsNullOrEmpty(hekimSecim.SeciliDeger!))
-                    b.Parametreler["hekim"] = hekimSecim.SeciliDeger!;
+                if (!string.IsNullOrEmpty(hekimSecim.SeciliDeger))
+                    b.Parametreler["hekim"] = hekimSecim.SeciliDeger;
                 b.Yenile();
             }),
         });
@@ -105,22 +105,22 @@ public static class HakedisHesapSayfasi
             var satir = new List<object[]>();
             foreach (var s in satirlar)
             {
-                var salNet = ClinicBilling.SatirNet(s);
-                var salHakedis = ClinicBilling.Yuvarla(salNet * s.Ondalik("oran") / 100m, 2);
+                var satirNet = ClinicBilling.SatirNet(s);
+                var satirHakedis = ClinicBilling.Yuvarla(satirNet * s.Ondalik("oran") / 100m, 2);
                 brut += s.Ondalik("brut");
                 lab += s.Ondalik("lab");
                 malzeme += s.Ondalik("malzeme");
                 pos += s.Ondalik("pos");
-                net += salNet;
-                hakedis += salHakedis;
+                net += satirNet;
+                hakedis += satirHakedis;
                 satir.Add(new object[]
                 {
                     Tr.TarihBicim(s["tarih"]),
                     Cevir.Bos(s["hasta_id"]) ? "" : app.GorunumAdi("hasta", Cevir.Tam(s["hasta_id"])),
                     s.Metin("aciklama"),
                     Tr.ParaBicim(s["brut"]), Tr.ParaBicim(s["lab"]), Tr.ParaBicim(s["malzeme"]),
-                    Tr.ParaBicim(s["pos"]), Tr.ParaBicim(salNet), "%" + Tr.SayiKisa(s["oran"], 1),
-                    Ui.Kalin(Tr.ParaBicim(salHakedis)),
+                    Tr.ParaBicim(s["pos"]), Tr.ParaBicim(satirNet), "%" + Tr.SayiKisa(s["oran"], 1),
+                    Ui.Kalin(Tr.ParaBicim(satirHakedis)),
                 });
             }
             var odenecek = ClinicBilling.HakedisOdenecek(new Kayit
@@ -156,9 +156,9 @@ public static class HakedisHesapSayfasi
                 new TabloSutunu("Hakediş", true),
             }, satir, new object[]
             {
-                Ui.Kalin("Toplam"), null!, null!, Ui.Kalin(Tr.ParaBicim(brut)),
+                Ui.Kalin("Toplam"), null, null, Ui.Kalin(Tr.ParaBicim(brut)),
                 Tr.ParaBicim(lab), Tr.ParaBicim(malzeme), Tr.ParaBicim(pos),
-                Ui.Kalin(Tr.ParaBicim(net)), null!, Ui.Kalin(Tr.ParaBicim(hakedis)),
+                Ui.Kalin(Tr.ParaBicim(net)), null, Ui.Kalin(Tr.ParaBicim(hakedis)),
             }, null, "Bu dönemde hakedişe girmemiş kaynak kayıt yok.");
             var aciklama = Ui.Ipucu(gerekce);
             aciklama.TextWrapping = TextWrapping.Wrap;
@@ -211,7 +211,7 @@ public static class HakedisHesapSayfasi
         sonuc.Children.Add(GrArayuz.Dugmeler(new UIElement[] { taslakBtn }));
 
         // yalnızca filtrelenmiş dönemle kesişen hakedişlerin listesi
-        sonuc.Children.Add(Ui.Kart(BuildPaymentTable(app.Listele("hakedis",
+        sonuc.Children.Add(Ui.Kart(HakedisTablosu(app.Listele("hakedis",
             new Kosul { ["donem_bit >="] = bas, ["donem_bas <="] = bit },
             "donem_bit DESC, id DESC", 50)),
             "Bu dönemin hakedişleri"));
@@ -272,19 +272,17 @@ public static class HakedisHesapSayfasi
             }
             if (durum == "onaylandi" && yonetici)
                 dugmeler.Add(Ui.Buton("Ödendi", "basari", "para", () => ChangeStatus(hk, "odendi")));
-            var id = hk.Id;
-            dugmeler.Add(Ui.Buton("Döküm", "hayalet", "yazdir", () => Gezgin.Yazdir("hakedis", id, "hakedis-dokumu")));
+            dugmeler.Add(Ui.Buton("Döküm", "hayalet", "yazdir", () => Gezgin.Yazdir("hakedis", hk.Id, "hakedis-dokumu")));
             return GrArayuz.Dugmeler(dugmeler);
         }
 
-        UIElement BuildPaymentTable(List<Kayit> liste)
+        UIElement HakedisTablosu(List<Kayit> liste)
         {
             var satirlar = liste.Select(hk =>
             {
-                var id = hk.Id;
                 return new object[]
                 {
-                    Ui.Baglanti(hk.Metin("hakedis_no"), () => Gezgin.Ac("hakedis", id)),
+                    Ui.Baglanti(hk.Metin("hakedis_no"), () => Gezgin.Ac("hakedis", hk.Id)),
                     app.GorunumAdi("hekim", hk.Tam("hekim_id")),
                     $"{Tr.TarihBicim(hk["donem_bas"])} – {Tr.TarihBicim(hk["donem_bit"])}",
                     Tr.ParaBicim(hk["net_toplam"]), Tr.ParaBicim(hk["hakedis_toplam"]),

@@ -44,16 +44,16 @@ public static class OnamImzaSayfasi
             var g = Math.Max(1, (int)Math.Ceiling(Tuval.ActualWidth > 0 ? Tuval.ActualWidth : 360));
             var y = Math.Max(1, (int)Math.Ceiling(Tuval.ActualHeight > 0 ? Tuval.ActualHeight : 120));
             var gorsel = new DrawingVisual();
-            using (var bicim = gorsel.RenderOpen())
+            using (var cizim = gorsel.RenderOpen())
             {
-                Tuval.Strokes.Draw(bicim);
+                Tuval.Strokes.Draw(cizim);
             }
             var bitmap = new RenderTargetBitmap(g, y, 96, 96, PixelFormats.Pbgra32);
             bitmap.Render(gorsel);
-            var kod = new PngBitmapEncoder();
-            kod.Frames.Add(BitmapFrame.Create(bitmap));
+            var kodlayici = new PngBitmapEncoder();
+            kodlayici.Frames.Add(BitmapFrame.Create(bitmap));
             using var akim = new MemoryStream();
-            kod.Save(akim);
+            kodlayici.Save(akim);
             return "data:image/png;base64," + Convert.ToBase64String(akim.ToArray());
         }
     }
@@ -123,9 +123,9 @@ public static class OnamImzaSayfasi
                     "AND p.`durum` IN ('sunuldu','kabul','devam') " +
                     "AND pk.`durum` IN ('planlandi','yapiliyor') AND i.`onam_sablon_id` IS NOT NULL", randevuHastaId))
                 {
-                    var TemplateId = k.Tam("onam_sablon_id");
-                    var anahtar = randevuHastaId.ToString(Inv) + "-" + TemplateId.ToString(Inv);
-                    if (eklenen.Contains(anahtar) || ClinicBilling.OnamVar(app, randevuHastaId, TemplateId, simdi))
+                    var onamSablonId = k.Tam("onam_sablon_id");
+                    var anahtar = randevuHastaId.ToString(Inv) + "-" + onamSablonId.ToString(Inv);
+                    if (eklenen.Contains(anahtar) || ClinicBilling.OnamVar(app, randevuHastaId, onamSablonId, simdi))
                     {
                         continue;
                     }
@@ -136,8 +136,8 @@ public static class OnamImzaSayfasi
                         Tr.TarihBicim(r["baslangic"]) + " " + ClinicBilling.SaatDk(r["baslangic"]),
                         app.GorunumAdi("hasta", randevuHastaId),
                         (ClinicBilling.Rakam(k["dis_no"]) ? k.Metin("dis_no") + " " : "") + k.Metin("ad"),
-                        app.GorunumAdi("onam_sablon", TemplateId),
-                        Ui.Buton("İmzalat", "ana", "sertifika", () => Reload(randevuHastaId, TemplateId, pid)),
+                        app.GorunumAdi("onam_sablon", onamSablonId),
+                        Ui.Buton("İmzalat", "ana", "sertifika", () => Reload(randevuHastaId, onamSablonId, pid)),
                     ]);
                 }
             }
@@ -170,7 +170,7 @@ public static class OnamImzaSayfasi
             // Hastanın dilindeki ve Türkçe şablonlar listelenir; hastanın dilindekiler öne çıkarılır.
             long ilkPlan = app.Listele("tedavi_plani", new Kosul { ["hasta_id"] = PatientId, ["durum"] = new[] { "taslak", "sunuldu", "kabul", "devam" } }, "id DESC", 20).FirstOrDefault()?.Id ?? 0;
             long secPlan = plan?.Id ?? ilkPlan;
-            var simdiT = Tr.Simdi();
+            var simdi = Tr.Simdi();
             var satirlar = new List<object?[]>();
             foreach (var s in app.Listele("onam_sablon", new Kosul { ["aktif"] = 1 }, "kod ASC, dil DESC", 100))
             {
@@ -179,13 +179,12 @@ public static class OnamImzaSayfasi
                     continue;
                 }
 
-                var TemplateId = s.Id;
-                var var = ClinicBilling.OnamVar(app, PatientId, TemplateId, simdiT);
+                var imzaliVar = ClinicBilling.OnamVar(app, PatientId, s.Id, simdi);
                 satirlar.Add([
                     s.Metin("kod"), s.Metin("ad"), Ui.SecimRozeti(app, "onam_sablon", "tur", s["tur"]),
-                    ClinicBilling.Diller.TryGetValue(s.Metin("dil"), out var dA) ? dA : s.Metin("dil"),
-                    var ? Ui.Rozet("İmzalı onamı var", "yesil", true) : null,
-                    Ui.Buton("Seç", s.Metin("dil") == dil ? "ana" : "ikincil", "ileri", () => Reload(PatientId, TemplateId, secPlan, true)),
+                    ClinicBilling.Diller.TryGetValue(s.Metin("dil"), out var sablonDili) ? sablonDili : s.Metin("dil"),
+                    imzaliVar ? Ui.Rozet("İmzalı onamı var", "yesil", true) : null,
+                    Ui.Buton("Seç", s.Metin("dil") == dil ? "ana" : "ikincil", "ileri", () => Reload(PatientId, s.Id, secPlan, true)),
                 ]);
             }
             return Ui.Dikey(16,
@@ -195,7 +194,7 @@ public static class OnamImzaSayfasi
                     new TabloSutunu("Tür"), new TabloSutunu("Dil"),
                     new TabloSutunu(""), new TabloSutunu("")],
                     satirlar, null, null, "Etkin onam şablonu yok.", true, null, true),
-                    hasta.Metin("ad") + " " + hasta.Metin("soyad") + " — onam şablonu seçin (hastanın dili: " + (ClinicBilling.Diller.TryGetValue(dil, out var d2) ? d2 : dil) + ")"));
+                    hasta.Metin("ad") + " " + hasta.Metin("soyad") + " — onam şablonu seçin (hastanın dili: " + (ClinicBilling.Diller.TryGetValue(dil, out var hastaDili) ? hastaDili : dil) + ")"));
         }
 
         // ----- Kayda geçen, tıbbi şablon: hasta kartı ve imza alanı -----
@@ -241,10 +240,9 @@ public static class OnamImzaSayfasi
         var cerceve = new Border { Child = kaydirici, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8) };
         cerceve.SetResourceReference(Border.BackgroundProperty, "CardAltBrush");
         cerceve.SetResourceReference(Border.BorderBrushProperty, "LineBrush");
-        CheckBox okundu = null!;
         var okunduIpucu = Ui.Ipucu(Localize("İmza alanı, metin sonuna kadar kaydırıldıktan sonra açılır.",
             "The signature area opens after you scroll to the end of the text."));
-        okundu = new CheckBox
+        var okundu = new CheckBox
         {
             Content = Localize("Metni okudum, anladım ve onaylıyorum.", "I have read and understood this text and I consent."),
             IsEnabled = false, FontWeight = FontWeights.SemiBold,
@@ -265,13 +263,11 @@ public static class OnamImzaSayfasi
         var veli = veliGerekli ? Ui.Metin(Localize("Veli / vasi ad soyad", "Parent / guardian name"), null, null, true) : null;
         var tercuman = tercumanGerekli ? Ui.Metin("Tercüman ad soyad", null, null, true)
             : Ui.Metin(Localize("Tercüman ad soyad (varsa)", "Interpreter name (if any)"), null, null, false);
-        ImzaAlani iHasta = null!;
         ImzaAlani? iVeli = null, iTercuman = null;
-        ImzaAlani iHekim = null!;
-        iHasta = CreateSignatureField(Localize("Hasta imzası", "Patient signature"), true);
+        var iHasta = CreateSignatureField(Localize("Hasta imzası", "Patient signature"), true);
         if (veliGerekli) { iVeli = CreateSignatureField(Localize("Veli imzası", "Guardian signature"), true); }
         if (tercumanGerekli) { iTercuman = CreateSignatureField("", true); }
-        iHekim = CreateSignatureField(Localize("Hekim imzası", "Dentist signature"), false);
+        var iHekim = CreateSignatureField(Localize("Hekim imzası", "Dentist signature"), false);
         var imzaIzgara = new WrapPanel();
         foreach (var ia in new[] { iHasta, iVeli, iTercuman, iHekim })
         {
@@ -334,7 +330,7 @@ public static class OnamImzaSayfasi
         });
 
         var imzaAlani = Ui.Dikey(14,
-            Ui.Form([.. sorFormu.OfType<(UIElement, AlanGenisligi)>()]),
+            Ui.Form([.. sorFormu]),
             imzaIzgara,
             GrArayuz.Dugmeler(kaydet));
         imzaAlani.Visibility = Visibility.Collapsed;
@@ -343,7 +339,7 @@ public static class OnamImzaSayfasi
 
         var ozet = Ui.TanimListesi(
             ("Hasta", hasta.Metin("ad") + " " + hasta.Metin("soyad") + (yas is not null ? " · " + yas.Value.ToString(Inv) + " yaş" : "")),
-            ("Şablon", sablon.Metin("ad") + " · sürüm " + sablon.Metin("surum") + " · " + (ClinicBilling.Diller.TryGetValue(sablon.Metin("dil"), out var ba) ? ba : sablon.Metin("dil"))),
+            ("Şablon", sablon.Metin("ad") + " · sürüm " + sablon.Metin("surum") + " · " + (ClinicBilling.Diller.TryGetValue(sablon.Metin("dil"), out var dilAdi) ? dilAdi : sablon.Metin("dil"))),
             ("Kapsam", kapsam.Length > 0 ? kapsam : "—"));
         var digerSablon = Ui.Buton("Başka şablon", "hayalet", "geri", () => Reload(PatientId, 0, plan?.Id ?? 0));
         return new SayfaIcerigi(Ui.Dikey(16,

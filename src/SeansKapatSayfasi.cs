@@ -24,11 +24,11 @@ public static class SeansKapatSayfasi
         long seciliHasta = Cevir.SayisalMi(hastaSec) ? Cevir.Tam(hastaSec) : 0L;
         if (seciliHasta == 0L && Page.Varlik == "hasta" && Page.Id != null) { seciliHasta = Page.Id.Value; }
         if (randevuId == 0L && Page.Varlik == "randevu" && Page.Id != null) { randevuId = Page.Id.Value; }
-        var oncekiRandevu = randevuId == 0L ? null : app.Bul("randevu", randevuId);
-        if (oncekiRandevu is not null)
+        var seciliRandevu = randevuId == 0L ? null : app.Bul("randevu", randevuId);
+        if (seciliRandevu is not null)
         {
-            seciliHasta = oncekiRandevu.Tam("hasta_id");
-            if (Metin(Page.Al("tarih")).Length == 0) { tarih = Gun(oncekiRandevu["baslangic"]); }
+            seciliHasta = seciliRandevu.Tam("hasta_id");
+            if (Metin(Page.Al("tarih")).Length == 0) { tarih = Gun(seciliRandevu["baslangic"]); }
         }
         else
         {
@@ -116,38 +116,38 @@ public static class SeansKapatSayfasi
             for (int i = 0; i < hekimler.Count; i++)
             {
                 var hk = hekimler[i];
-                var basl = Ui.RenkliAd(Cevir.Bos(hk["renk"]) ? "#0f766e" : hk.Metin("renk"), hk.Metin("ad_soyad"));
-                basl.Margin = new Thickness(6, 0, 0, 8);
-                Grid.SetColumn(basl, i + 1);
-                takvim.Children.Add(basl);
+                var hekimBasligi = Ui.RenkliAd(Cevir.Bos(hk["renk"]) ? "#0f766e" : hk.Metin("renk"), hk.Metin("ad_soyad"));
+                hekimBasligi.Margin = new Thickness(6, 0, 0, 8);
+                Grid.SetColumn(hekimBasligi, i + 1);
+                takvim.Children.Add(hekimBasligi);
             }
-            int baslik = 1;
+            int satirNo = 1;
             for (int dak = ilkDak; dak < sonDak; dak += 30)
             {
                 string saat = (dak / 60).ToString("00", Inv) + ":" + (dak % 60).ToString("00", Inv);
-                takvim.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Auto) });
+                takvim.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                 var satirCizgi = new Border { BorderThickness = new Thickness(0, 1, 0, 0), MinHeight = 34 };
                 satirCizgi.SetResourceReference(Border.BorderBrushProperty, "LineBrush");
-                Grid.SetRow(satirCizgi, baslik);
+                Grid.SetRow(satirCizgi, satirNo);
                 Grid.SetColumnSpan(satirCizgi, hekimler.Count + 1);
                 takvim.Children.Add(satirCizgi);
                 var saatYazi = Ui.Yazi(saat, true, 13, false);
                 saatYazi.Margin = new Thickness(4, 6, 0, 0);
-                Grid.SetRow(saatYazi, baslik);
+                Grid.SetRow(saatYazi, satirNo);
                 takvim.Children.Add(saatYazi);
                 for (int i = 0; i < hekimler.Count; i++)
                 {
-                    if (!map.TryGetValue((hekimler[i].Id, dak), out var hepSi)) { continue; }
+                    if (!map.TryGetValue((hekimler[i].Id, dak), out var hucreRandevulari)) { continue; }
                     var hucre = new StackPanel { Margin = new Thickness(4, 3, 4, 3) };
-                    foreach (var Appointment in hepSi)
+                    foreach (var randevu in hucreRandevulari)
                     {
-                        hucre.Children.Add(RandevuKarti(app, Appointment, hekimler[i], Appointment.Id == randevuId, () => ReloadPage(tarih, Appointment.Id, 0L, Page)));
+                        hucre.Children.Add(RandevuKarti(app, randevu, hekimler[i], randevu.Id == randevuId, () => ReloadPage(tarih, randevu.Id, 0L, Page)));
                     }
-                    Grid.SetRow(hucre, baslik);
+                    Grid.SetRow(hucre, satirNo);
                     Grid.SetColumn(hucre, i + 1);
                     takvim.Children.Add(hucre);
                 }
-                baslik++;
+                satirNo++;
             }
             var yeniRandevu = app.Kimlik.Izin("randevu", "yaz") ? Ui.Buton("Yeni randevu", "ana", "ekle", () => { if (Gezgin.YeniKayit("randevu", new { baslangic = tarih + " 09:00" }) is not null) { Page.Yenile(); } }) : null;
             sayfa.Children.Add(Ui.Kart(Ui.YatayKaydirici(takvim), $"Gün takvimi · {gunRandevu.Count} randevu", yeniRandevu));
@@ -167,22 +167,21 @@ public static class SeansKapatSayfasi
 
         // ───────── Seans üst bandı ve bağlam ─────────
         var kapsam = Ui.Dikey(10, GrArayuz.HastaBandi(app, seciliKayit));
-        long PatientId = seciliHasta;
 
         // ───────── Bağlam kartı ─────────
-        var kapsamSatir = Ui.Yatay(8, Ui.Baglanti(seciliKayit.Metin("ad") + " " + seciliKayit.Metin("soyad"), () => Gezgin.Ac("hasta", PatientId)), Ui.Yazi("· " + seciliKayit.Metin("hasta_no"), true, 13));
+        var kapsamSatir = Ui.Yatay(8, Ui.Baglanti(seciliKayit.Metin("ad") + " " + seciliKayit.Metin("soyad"), () => Gezgin.Ac("hasta", seciliHasta)), Ui.Yazi("· " + seciliKayit.Metin("hasta_no"), true, 13));
         if (seciliKayit.Metin("hasta_turu") == "turist")
         {
             kapsamSatir.Children.Add(Ui.Rozet("Turist · " + (ClinicBilling.Ulkeler.TryGetValue(seciliKayit.Metin("uyruk"), out var u) ? u : seciliKayit.Metin("uyruk")), "mor", true));
         }
         var satirlar = new List<(string, object)> { ("Hasta", kapsamSatir) };
-        if (oncekiRandevu is not null)
+        if (seciliRandevu is not null)
         {
             satirlar.Add(("Randevu", Ui.Yatay(6,
-                Ui.Yazi(Tr.TarihBicim(oncekiRandevu["baslangic"]) + " " + SaatDk(oncekiRandevu["baslangic"]) + "–" + SaatDk(oncekiRandevu["bitis"]) + " · " + app.GorunumAdi("hekim", oncekiRandevu.Tam("hekim_id")), false, 13),
-                Ui.SecimRozeti(app, "randevu", "tur", oncekiRandevu["tur"]),
-                Ui.SecimRozeti(app, "randevu", "durum", oncekiRandevu["durum"]))));
-            if (GrArayuz.RandevuRozetleri(oncekiRandevu["uyarilar"]) is { } roz)
+                Ui.Yazi(Tr.TarihBicim(seciliRandevu["baslangic"]) + " " + SaatDk(seciliRandevu["baslangic"]) + "–" + SaatDk(seciliRandevu["bitis"]) + " · " + app.GorunumAdi("hekim", seciliRandevu.Tam("hekim_id")), false, 13),
+                Ui.SecimRozeti(app, "randevu", "tur", seciliRandevu["tur"]),
+                Ui.SecimRozeti(app, "randevu", "durum", seciliRandevu["durum"]))));
+            if (GrArayuz.RandevuRozetleri(seciliRandevu["uyarilar"]) is { } roz)
             {
                 satirlar.Add(("Uyarılar", roz));
             }
@@ -199,12 +198,11 @@ public static class SeansKapatSayfasi
 
         // ───────── Hızlı işlemler ─────────
         var butonlar = new List<UIElement>();
-        if (oncekiRandevu is not null && app.Kimlik.Izin("randevu", "yaz") && oncekiRandevu.Metin("durum") is not ("tamamlandi" or "iptal"))
+        if (seciliRandevu is not null && app.Kimlik.Izin("randevu", "yaz") && seciliRandevu.Metin("durum") is not ("tamamlandi" or "iptal"))
         {
-            foreach (var (d, etik, cins, sim) in new[] { ("onaylandi", "Teyit edildi", "ikincil", "onay"), ("geldi", "Geldi", "ikincil", "giris"), ("koltukta", "Koltukta", "ikincil", "dis"), ("gelmedi", "Gelmedi", "tehlike", "kapat") })
+            foreach (var (yeniDurum, etik, cins, sim) in new[] { ("onaylandi", "Teyit edildi", "ikincil", "onay"), ("geldi", "Geldi", "ikincil", "giris"), ("koltukta", "Koltukta", "ikincil", "dis"), ("gelmedi", "Gelmedi", "tehlike", "kapat") })
             {
-                if (oncekiRandevu.Metin("durum") == d) { continue; }
-                string yeniDurum = d;
+                if (seciliRandevu.Metin("durum") == yeniDurum) { continue; }
                 butonlar.Add(Ui.Buton(etik, cins, sim, () =>
                 {
                     if (!GrArayuz.Dene(app, () =>
@@ -222,9 +220,9 @@ public static class SeansKapatSayfasi
                 }));
             }
         }
-        if (oncekiRandevu is not null)
+        if (seciliRandevu is not null)
         {
-            string? wa = WhatsappLink(seciliKayit["telefon"], "Sayın " + seciliKayit.Metin("ad") + " " + seciliKayit.Metin("soyad") + ", " + Tr.TarihBicim(oncekiRandevu["baslangic"]) + " tarihinde saat " + SaatDk(oncekiRandevu["baslangic"]) + " için randevunuzu hatırlatırız. " + app.Ayar("firma_adi"));
+            string? wa = WhatsappLink(seciliKayit["telefon"], "Sayın " + seciliKayit.Metin("ad") + " " + seciliKayit.Metin("soyad") + ", " + Tr.TarihBicim(seciliRandevu["baslangic"]) + " tarihinde saat " + SaatDk(seciliRandevu["baslangic"]) + " için randevunuzu hatırlatırız. " + app.Ayar("firma_adi"));
             if (wa is not null)
             {
                 butonlar.Add(Ui.Buton("WhatsApp hatırlatma", "basari", "whatsapp", () => Ileti.Baglanti(wa)));
@@ -232,9 +230,9 @@ public static class SeansKapatSayfasi
         }
         long? planId = plan?.Tam("id");
         string? planDoviz = plan?.MetinVeyaNull("doviz");
-        long? hekimVars = oncekiRandevu?.TamVeyaNull("hekim_id") ?? seciliKayit.TamVeyaNull("sorumlu_hekim_id");
-        if (app.Kimlik.Izin("tahsilat", "yaz")) { butonlar.Add(Ui.Buton("Tahsilat al", "ikincil", "para", () => { if (Gezgin.YeniKayit("tahsilat", new { hasta_id = PatientId, tedavi_plani_id = planId, doviz = planDoviz }) is not null) { Page.Yenile(); } })); }
-        if (app.Kimlik.Izin("randevu", "yaz")) { butonlar.Add(Ui.Buton("Sonraki randevu", "ikincil", "takvim", () => { if (Gezgin.YeniKayit("randevu", new { hasta_id = PatientId, hekim_id = hekimVars, tedavi_plani_id = planId }) is not null) { Page.Yenile(); } })); }
+        long? varsayilanHekim = seciliRandevu?.TamVeyaNull("hekim_id") ?? seciliKayit.TamVeyaNull("sorumlu_hekim_id");
+        if (app.Kimlik.Izin("tahsilat", "yaz")) { butonlar.Add(Ui.Buton("Tahsilat al", "ikincil", "para", () => { if (Gezgin.YeniKayit("tahsilat", new { hasta_id = seciliHasta, tedavi_plani_id = planId, doviz = planDoviz }) is not null) { Page.Yenile(); } })); }
+        if (app.Kimlik.Izin("randevu", "yaz")) { butonlar.Add(Ui.Buton("Sonraki randevu", "ikincil", "takvim", () => { if (Gezgin.YeniKayit("randevu", new { hasta_id = seciliHasta, hekim_id = varsayilanHekim, tedavi_plani_id = planId }) is not null) { Page.Yenile(); } })); }
         kapsam.Children.Add(GrArayuz.Dugmeler(butonlar));
         sayfa.Children.Add(Ui.Kart(kapsam, "Hasta ve randevu"));
 
@@ -247,26 +245,26 @@ public static class SeansKapatSayfasi
             "WHERE p.`hasta_id` = ? AND p.`durum` IN ('taslak','sunuldu','kabul','devam') AND pk.`durum` IN ('planlandi','yapiliyor') " +
             "ORDER BY p.`id` DESC, pk.`ziyaret_no`, pk.`sira`", seciliHasta);
         var ilkZiyaret = new Dictionary<long, long>();
-        foreach (var kx in acik)
+        foreach (var acikKalem in acik)
         {
-            ilkZiyaret[kx.Tam("pid")] = Math.Min(ilkZiyaret.TryGetValue(kx.Tam("pid"), out var mz) ? mz : 99, kx.Tam("ziyaret_no"));
+            ilkZiyaret[acikKalem.Tam("pid")] = Math.Min(ilkZiyaret.TryGetValue(acikKalem.Tam("pid"), out var enKucuk) ? enKucuk : 99, acikKalem.Tam("ziyaret_no"));
         }
         var checkKutulari = new List<(long Id, CheckBox Sec, CheckBox Bitti, ImplantGirdisi? Implant)>();
-        var satirlar2 = new List<object?[]>();
-        var bugun = Tr.Simdi();
+        var kalemSatirlari = new List<object?[]>();
+        var simdi = Tr.Simdi();
         foreach (var r in acik)
         {
             long kid = r.Tam("id");
             object? onamRozet = null;
             if (!Cevir.Bos(r["onam_sablon_id"]))
             {
-                long sabid = r.Tam("onam_sablon_id"), pid2 = r.Tam("pid");
-                onamRozet = !ClinicBilling.OnamVar(app, seciliHasta, sabid, bugun)
-                    ? (object)Ui.Buton("Onam yok — imzalat", "tehlike", "sertifika", () => Gezgin.Sayfa("onam-imza", new { hasta = PatientId, sablon = sabid, plan = pid2 }))
+                long sablonId = r.Tam("onam_sablon_id"), kalemPlani = r.Tam("pid");
+                onamRozet = !ClinicBilling.OnamVar(app, seciliHasta, sablonId, simdi)
+                    ? (object)Ui.Buton("Onam yok — imzalat", "tehlike", "sertifika", () => Gezgin.Sayfa("onam-imza", new { hasta = seciliHasta, sablon = sablonId, plan = kalemPlani }))
                     : Ui.Rozet("Onam imzalı", "yesil", true);
             }
-            long secili = oncekiRandevu is null ? 0L : oncekiRandevu.Tam("tedavi_plani_id") != 0 ? oncekiRandevu.Tam("tedavi_plani_id") : (plan?.Tam("id") ?? 0L);
-            bool onSecili = oncekiRandevu is not null && secili == r.Tam("pid") && r.Tam("ziyaret_no") == ilkZiyaret[r.Tam("pid")] && r.Metin("p_durum") != "taslak";
+            long secili = seciliRandevu is null ? 0L : seciliRandevu.Tam("tedavi_plani_id") != 0 ? seciliRandevu.Tam("tedavi_plani_id") : (plan?.Tam("id") ?? 0L);
+            bool onSecili = seciliRandevu is not null && secili == r.Tam("pid") && r.Tam("ziyaret_no") == ilkZiyaret[r.Tam("pid")] && r.Metin("p_durum") != "taslak";
             var sec = new CheckBox { IsChecked = onSecili, VerticalAlignment = VerticalAlignment.Center, ToolTip = "Seç" };
             var bitti = new CheckBox { IsChecked = true, Content = "bitti", VerticalAlignment = VerticalAlignment.Center };
             ImplantGirdisi? implant = null;
@@ -275,22 +273,22 @@ public static class SeansKapatSayfasi
             {
                 implant = new ImplantGirdisi(
                     Kucuk("Marka", 110), Kucuk("Model", 110), Kucuk("Çap mm", 70), Kucuk("Boy mm", 70), Kucuk("Lot no", 110), Kucuk("Seri / UDI", 170));
-                var gri = new WrapPanel();
-                foreach (var a in new[] { implant.Marka, implant.Model, implant.Cap, implant.Boy, implant.Lot, implant.Udi }) { gri.Children.Add(a); }
-                islemHucresi = Ui.Dikey(4, Ui.Yazi(r.Metin("islem_ad"), false, 13, false, true), gri);
+                var implantGirdileri = new WrapPanel();
+                foreach (var a in new[] { implant.Marka, implant.Model, implant.Cap, implant.Boy, implant.Lot, implant.Udi }) { implantGirdileri.Children.Add(a); }
+                islemHucresi = Ui.Dikey(4, Ui.Yazi(r.Metin("islem_ad"), false, 13, false, true), implantGirdileri);
             }
             checkKutulari.Add((kid, sec, bitti, implant));
             var planHucresi = Ui.Yatay(6, Ui.Yazi(r.Metin("plan_no") + " · Z" + r.Metin("ziyaret_no"), false, 13));
             if (r.Metin("p_durum") == "taslak") { planHucresi.Children.Add(Ui.Rozet("Taslak plan", "gri", true)); }
-            satirlar2.Add([sec, Ui.IkiSatir(Cevir.Bos(r["dis_no"]) ? "—" : r.Metin("dis_no"), Cevir.Bos(r["yuzeyler"]) ? null : r.Metin("yuzeyler").Replace(",", string.Empty, StringComparison.Ordinal)), islemHucresi, planHucresi, Para(r["kalem_payi"], r["doviz"]), onamRozet, bitti]);
+            kalemSatirlari.Add([sec, Ui.IkiSatir(Cevir.Bos(r["dis_no"]) ? "—" : r.Metin("dis_no"), Cevir.Bos(r["yuzeyler"]) ? null : r.Metin("yuzeyler").Replace(",", string.Empty, StringComparison.Ordinal)), islemHucresi, planHucresi, Para(r["kalem_payi"], r["doviz"]), onamRozet, bitti]);
         }
 
         var kalemler = Ui.Dikey(12);
-        if (satirlar2.Count > 0)
+        if (kalemSatirlari.Count > 0)
         {
             kalemler.Children.Add(Ui.Tablo(
                 new[] { new TabloSutunu("", false, "34"), new TabloSutunu("Diş", false, "Auto"), new TabloSutunu("İşlem", false, "3*"), new TabloSutunu("Plan", false, "Auto"), new TabloSutunu("Tutar", true, "Auto"), new TabloSutunu("Onam", false, "Auto"), new TabloSutunu("Durum", false, "Auto") },
-                satirlar2));
+                kalemSatirlari));
         }
         else
         {
@@ -299,7 +297,7 @@ public static class SeansKapatSayfasi
 
         // Plan dışı işlem (acil ya da plansız yapılmış klinik hareket) ekleme satırı
         var ekIslem = Ui.Secim("Plansız işlem (ücretlendirilmemiş olarak plana eklenir)", app.Listele("islem", new Kosul { ["aktif"] = 1 }, "kategori ASC, ad ASC", 500).Select(i => new SecimOgesi(i.Id.ToString(Inv), i.Metin("ad"))));
-        var ExtraToothField = Ui.Secim("Diş", ClinicBilling.DisSecenekleri(true));
+        var ekIslemDisi = Ui.Secim("Diş", ClinicBilling.DisSecenekleri(true));
         var yuzeyKutulari = Yuzeyler.Select(y => new CheckBox { Content = y, Margin = new Thickness(0, 6, 12, 0) }).ToList();
         static MetinAlani Kucuk(string yer, double gen)
         {
@@ -315,12 +313,12 @@ public static class SeansKapatSayfasi
         // ───────── Seans kaydı ─────────
         var tanim = app.Varlik("seans");
         AlanKontrolu CreateField(string a, object? d) => Ui.AlanGirdisi(app, tanim.Alan(a), d);
-        var gHekim = CreateField("hekim_id", oncekiRandevu?["hekim_id"] ?? seciliKayit["sorumlu_hekim_id"]); var gAnestezi = CreateField("anestezi", "yok");
-        var gSikayet = CreateField("sikayet", null); var gTani = CreateField("tani_icd10", null); var FindingField = CreateField("klinik_bulgu", null); var gRecete = CreateField("recete_notu", null);
+        var gHekim = CreateField("hekim_id", seciliRandevu?["hekim_id"] ?? seciliKayit["sorumlu_hekim_id"]); var gAnestezi = CreateField("anestezi", "yok");
+        var gSikayet = CreateField("sikayet", null); var gTani = CreateField("tani_icd10", null); var gBulgu = CreateField("klinik_bulgu", null); var gRecete = CreateField("recete_notu", null);
         AlanKontrolu? gAnamnez = Cevir.Bos(seciliKayit["risk_ozeti"]) ? null : CreateField("anamnez_okundu", 0);
         var gAcil = CreateField("acil_gerekce", null);
-        var seansAlanlari = new List<(UIElement, AlanGenisligi)> { (ekIslem, AlanGenisligi.Kesir), (ExtraToothField, AlanGenisligi.Ceyrek), (hYuzey, AlanGenisligi.Ceyrek) };
-        foreach (var a in new[] { gHekim, gAnestezi, gSikayet, gTani, FindingField, gRecete, gAnamnez, gAcil })
+        var seansAlanlari = new List<(UIElement, AlanGenisligi)> { (ekIslem, AlanGenisligi.Kesir), (ekIslemDisi, AlanGenisligi.Ceyrek), (hYuzey, AlanGenisligi.Ceyrek) };
+        foreach (var a in new[] { gHekim, gAnestezi, gSikayet, gTani, gBulgu, gRecete, gAnamnez, gAcil })
         {
             if (a is not null) { seansAlanlari.Add((a.Girdi, AlanGirdisi.Genislik(a.Alan))); }
         }
@@ -337,18 +335,18 @@ public static class SeansKapatSayfasi
                     {
                         if (sec.IsChecked != true) { continue; }
                         var k = app.Db.Satir("SELECT pk.*, p.`hasta_id` AS p_hasta FROM `plan_kalem` pk JOIN `tedavi_plani` p ON p.`id` = pk.`tedavi_plani_id` WHERE pk.`id` = ?", kid);
-                        if (k is not null && k.Tam("p_hasta") == PatientId)
+                        if (k is not null && k.Tam("p_hasta") == seciliHasta)
                         {
                             kalemKayitlari.Add(new Kayit { ["plan_kalem_id"] = kid, ["islem_id"] = k["islem_id"], ["dis_no"] = k["dis_no"], ["yuzeyler"] = k["yuzeyler"], ["tamamlandi"] = bitti.IsChecked == true ? 1 : 0, ["pay_orani"] = 100, ["implant_marka"] = ImplantValue(implant?.Marka), ["implant_model"] = ImplantValue(implant?.Model), ["implant_cap"] = ImplantValue(implant?.Cap), ["implant_boy"] = ImplantValue(implant?.Boy), ["lot_no"] = ImplantValue(implant?.Lot), ["seri_udi"] = ImplantValue(implant?.Udi) });
                         }
                     }
                     if (Cevir.SayisalMi(ekIslem.SeciliDeger) && Cevir.Tam(ekIslem.SeciliDeger) != 0)
                     {
-                        kalemKayitlari.Add(new Kayit { ["islem_id"] = Cevir.Tam(ekIslem.SeciliDeger), ["dis_no"] = string.IsNullOrEmpty(ExtraToothField.SeciliDeger) ? null : ExtraToothField.SeciliDeger, ["yuzeyler"] = yuzeyKutulari.Where(c => c.IsChecked == true).Select(c => (string)c.Content).ToArray(), ["tamamlandi"] = 1, ["pay_orani"] = 100 });
+                        kalemKayitlari.Add(new Kayit { ["islem_id"] = Cevir.Tam(ekIslem.SeciliDeger), ["dis_no"] = string.IsNullOrEmpty(ekIslemDisi.SeciliDeger) ? null : ekIslemDisi.SeciliDeger, ["yuzeyler"] = yuzeyKutulari.Where(c => c.IsChecked == true).Select(c => (string)c.Content).ToArray(), ["tamamlandi"] = 1, ["pay_orani"] = 100 });
                     }
                     if (kalemKayitlari.Count == 0) { throw new Hata("En az bir plan kalemi seçin ya da plansız işlem ekleyin."); }
-                    long dsc = Cevir.Tam(gHekim.Deger);
-                    id = app.Kaydet("seans", new Kayit { ["hasta_id"] = PatientId, ["randevu_id"] = oncekiRandevu?.Id, ["hekim_id"] = dsc == 0 ? oncekiRandevu?["hekim_id"] ?? seciliKayit["sorumlu_hekim_id"] : dsc, ["tarih"] = Tr.Simdi(), ["sikayet"] = gSikayet.Deger, ["klinik_bulgu"] = FindingField.Deger, ["tani_icd10"] = gTani.Deger, ["anestezi"] = gAnestezi.Deger, ["recete_notu"] = gRecete.Deger, ["anamnez_okundu"] = gAnamnez?.Deger, ["acil_gerekce"] = gAcil.Deger }, null, kalemKayitlari);
+                    long secilenHekim = Cevir.Tam(gHekim.Deger);
+                    id = app.Kaydet("seans", new Kayit { ["hasta_id"] = seciliHasta, ["randevu_id"] = seciliRandevu?.Id, ["hekim_id"] = secilenHekim == 0 ? seciliRandevu?["hekim_id"] ?? seciliKayit["sorumlu_hekim_id"] : secilenHekim, ["tarih"] = Tr.Simdi(), ["sikayet"] = gSikayet.Deger, ["klinik_bulgu"] = gBulgu.Deger, ["tani_icd10"] = gTani.Deger, ["anestezi"] = gAnestezi.Deger, ["recete_notu"] = gRecete.Deger, ["anamnez_okundu"] = gAnamnez?.Deger, ["acil_gerekce"] = gAcil.Deger }, null, kalemKayitlari);
                 }))
             {
                 return;
@@ -359,7 +357,7 @@ public static class SeansKapatSayfasi
             Gezgin.Ac("seans", id);
         })));
         var dipNot = Ui.Ipucu("\"Bitti\" işaretli kalemler planda \"yapıldı\" olur ve borca yazılır; işareti kaldırılırsa kalem \"yapılıyor\" kalır (çok seanslı işlem). Onamı gereken işlem imzalı onam olmadan kaydedilmez.");
-        dipNot.TextWrapping = System.Windows.TextWrapping.Wrap;
+        dipNot.TextWrapping = TextWrapping.Wrap;
         kalemler.Children.Add(dipNot);
         sayfa.Children.Add(Ui.Kart(kalemler, "Seansı kapat"));
 
@@ -381,13 +379,12 @@ public static class SeansKapatSayfasi
         kart.Cursor = System.Windows.Input.Cursors.Hand;
         kart.BorderThickness = new Thickness(4, secili ? 2 : 1, secili ? 2 : 1, secili ? 2 : 1);
         kart.BorderBrush = new SolidColorBrush(RenkAraclari.Coz(renk));
-        var bg = kart;
-        bg.SetResourceReference(Border.BackgroundProperty,
+        kart.SetResourceReference(Border.BackgroundProperty,
             r.Metin("durum") == "geldi" ? "WarnLightBrush" : r.Metin("durum") == "koltukta" ? "PurpleLightBrush" : r.Metin("durum") == "tamamlandi" ? "OkLightBrush" : r.Metin("durum") == "gelmedi" ? "DangerLightBrush" : "CardAltBrush");
-        if (r.Metin("durum") == "iptal") { bg.Opacity = 0.55; }
-        bg.ToolTip = r.Metin("uyarilar").Length > 0 ? r.Metin("uyarilar") : null;
-        bg.MouseLeftButtonUp += (_, e) => { e.Handled = true; tikla(); };
-        return bg;
+        if (r.Metin("durum") == "iptal") { kart.Opacity = 0.55; }
+        kart.ToolTip = r.Metin("uyarilar").Length > 0 ? r.Metin("uyarilar") : null;
+        kart.MouseLeftButtonUp += (_, e) => { e.Handled = true; tikla(); };
+        return kart;
     }
 
     // ───────── Yönlenme ─────────
@@ -400,6 +397,6 @@ public static class SeansKapatSayfasi
         Page.Yenile();
     }
 
-    private sealed record ImplantGirdisi(CY.Arayuz.MetinAlani Marka, CY.Arayuz.MetinAlani Model, CY.Arayuz.MetinAlani Cap, CY.Arayuz.MetinAlani Boy, CY.Arayuz.MetinAlani Lot, CY.Arayuz.MetinAlani Udi);
+    private sealed record ImplantGirdisi(MetinAlani Marka, MetinAlani Model, MetinAlani Cap, MetinAlani Boy, MetinAlani Lot, MetinAlani Udi);
     internal static string? ImplantValue(MetinAlani? m) { return m is not null && Metin(m.Deger).Length > 0 ? Metin(m.Deger) : null; }
 }

@@ -21,7 +21,7 @@ namespace ObvoTra
             OrderedDictionary<string, string> asamalar = asamaAlan.Secenekler ?? new OrderedDictionary<string, string>();
             List<string> sira = asamalar.Keys.ToList();
 
-            OrderedDictionary<string, string> kaynaklar = (app.Varlik("talep").Alan("kaynak").Secenekler ?? new OrderedDictionary<string, string>());
+            OrderedDictionary<string, string> kaynaklar = app.Varlik("talep").Alan("kaynak").Secenekler ?? new OrderedDictionary<string, string>();
             OrderedDictionary<string, string> ilgiSecenek = app.Varlik("talep").Alan("ilgilenilen").Secenekler ?? new OrderedDictionary<string, string>();
 
             string kaynakFiltre = ClinicBilling.Metin(PageContext.Al("kaynak"));
@@ -96,8 +96,7 @@ namespace ObvoTra
                 icerik.Children.Add(baslik);
 
                 // Sonraki aşamaya terfi. Kayıp'a terfi etmez.
-                int indIndex = sira.IndexOf(asama);
-                string? sonraki = indIndex + 1 < sira.Count ? sira[indIndex + 1] : null;
+                string? sonraki = i + 1 < sira.Count ? sira[i + 1] : null;
                 foreach (Kayit t in sutun[asama].Take(30))
                 {
                     icerik.Children.Add(Kart(app, t, asama, IsOverdue(t, asama), kaynaklar, ilgiSecenek,
@@ -189,7 +188,7 @@ namespace ObvoTra
                 Body.Children.Add(e);
             }
 
-            AddLine((ClinicBilling.Ulkeler.TryGetValue(Record.Metin("ulke"), out string? ulkeAdi) ? ulkeAdi : Record.Metin("ulke")) + " · " + (kaynaklar.TryGetValue(Record.Metin("kaynak"), out string? kadi) ? kadi : Record.Metin("kaynak")));
+            AddLine((ClinicBilling.Ulkeler.TryGetValue(Record.Metin("ulke"), out string? ulkeAdi) ? ulkeAdi : Record.Metin("ulke")) + " · " + (kaynaklar.TryGetValue(Record.Metin("kaynak"), out string? kaynakAdi) ? kaynakAdi : Record.Metin("kaynak")));
 
             List<string> ilgi = Record.Metin("ilgilenilen").Split(',').Where(x => x.Length > 0)
                 .Select(delegate(string x) { return ilgiSecenek.TryGetValue(x, out string? etiket) ? etiket : x; }).ToList();
