@@ -38,11 +38,10 @@ public static class GrArayuz
         if (!Cevir.Bos(h["uyari_notu"])) uyarilar.Add(h.Metin("uyari_notu"));
         var yigin = Ui.Dikey(8);
         if (uyarilar.Count > 0) yigin.Children.Add(Ui.Uyari(string.Join(" · ", uyarilar), "hata"));
-        object? tar = h["anamnez_tarihi"];
-        var tarStr = Cevir.Metin(tar);
-        if (tarStr.Length > 0 && string.CompareOrdinal(tarStr, Tr.TarihEkle(Tr.Bugun(), -12, "month")) < 0)
-            yigin.Children.Add(Ui.Uyari("Anamnez 12 aydan eski (" + Tr.TarihBicim(tarStr) + "): sonraki randevuda güncelleyin.", "uyari"));
-        else if (tarStr.Length == 0)
+        var anamnezTarihi = Cevir.Metin(h["anamnez_tarihi"]);
+        if (anamnezTarihi.Length > 0 && string.CompareOrdinal(anamnezTarihi, Tr.TarihEkle(Tr.Bugun(), -12, "month")) < 0)
+            yigin.Children.Add(Ui.Uyari("Anamnez 12 aydan eski (" + Tr.TarihBicim(anamnezTarihi) + "): sonraki randevuda güncelleyin.", "uyari"));
+        else if (anamnezTarihi.Length == 0)
             yigin.Children.Add(Ui.Uyari("Anamnez alınmamış.", "uyari"));
         return yigin.Children.Count > 0 ? yigin : null;
     }
@@ -118,7 +117,7 @@ public static class GrArayuz
         System.Windows.Media.Imaging.BitmapImage kaynak;
         try
         {
-            var nesne = (string)veri!;
+            var nesne = (string)veri;
             const string onek = "data:image/png;base64,";
             var bytes = Convert.FromBase64String(nesne[onek.Length..]);
             kaynak = new System.Windows.Media.Imaging.BitmapImage();
@@ -135,11 +134,11 @@ public static class GrArayuz
         }
         var img = new Image { Source = kaynak, Height = yukseklik, Stretch = System.Windows.Media.Stretch.Uniform,
             HorizontalAlignment = HorizontalAlignment.Left };
-        var cerve = new Border { Background = System.Windows.Media.Brushes.White, CornerRadius = new CornerRadius(6),
+        var cerceve = new Border { Background = System.Windows.Media.Brushes.White, CornerRadius = new CornerRadius(6),
             Padding = new Thickness(6), Child = img, HorizontalAlignment = HorizontalAlignment.Left };
-        cerve.SetResourceReference(Border.BorderBrushProperty, "LineBrush");
-        cerve.BorderThickness = new Thickness(1);
-        var kutu = Ui.Dikey(4, cerve, Ui.Ipucu(etiket));
+        cerceve.SetResourceReference(Border.BorderBrushProperty, "LineBrush");
+        cerceve.BorderThickness = new Thickness(1);
+        var kutu = Ui.Dikey(4, cerceve, Ui.Ipucu(etiket));
         kutu.Margin = new Thickness(0, 0, 14, 8);
         return kutu;
     }
@@ -160,9 +159,9 @@ public static class GrArayuz
         if (plan != null)
         {
             long pid = plan.Tam("id");
-            bool ger = !Cevir.Bos(plan["odeme_geride"]);
+            bool geride = !Cevir.Bos(plan["odeme_geride"]);
             kartlar.Add(Ui.Istatistik("Tedavi / ödeme", "%" + Tr.SayiKisa(plan["tamamlanma_yuzdesi"], 0) + " / %" + Tr.SayiKisa(plan["odeme_yuzdesi"], 0), "terazi",
-                ger ? "kirmizi" : "mavi", ger ? "Ödeme geride" : plan.Metin("plan_no"), () => Gezgin.Ac("tedavi_plani", pid)));
+                geride ? "kirmizi" : "mavi", geride ? "Ödeme geride" : plan.Metin("plan_no"), () => Gezgin.Ac("tedavi_plani", pid)));
         }
         long gelmedi = app.Db.DegerTam("SELECT COUNT(*) FROM `randevu` WHERE `hasta_id` = ? AND `durum` = 'gelmedi' AND `baslangic` >= ?",
             id, Tr.TarihEkle(Tr.Bugun(), -12, "month"));
@@ -217,7 +216,7 @@ public static class GrArayuz
             {
                 t.Tam("sira") == 0 ? "Peşinat" : t.Tam("sira").ToString(ClinicBilling.Inv) + ". taksit",
                 Tr.TarihBicim(t["vade"]), ClinicBilling.Para(t["tutar"], dv), ClinicBilling.Para(t["odenen"], dv),
-                Ui.Rozet(ad.TryGetValue(t.Metin("durum"), out var a1) ? a1 : t.Metin("durum"), renk.TryGetValue(t.Metin("durum"), out var c1) ? c1 : "gri")
+                Ui.Rozet(ad.TryGetValue(t.Metin("durum"), out var durumAdi) ? durumAdi : t.Metin("durum"), renk.TryGetValue(t.Metin("durum"), out var durumRengi) ? durumRengi : "gri")
             }).ToList();
             k.Children.Add(Ui.UstBaslik("Ödeme planı"));
             k.Children.Add(Ui.Tablo(new TabloSutunu[] { "Taksit", "Vade", "Tutar:sag", "Ödenen:sag", "Durum" }, rows));
@@ -277,12 +276,12 @@ public static class GrArayuz
             k.Children.Add(Ui.Uyari("Bu seansta onamsız tamamlama yapıldı. Gerekçe: " + s.Metin("acil_gerekce"), "uyari"));
         // Implant seri/lot/marka bilgisi olan seans kalemleri: izlenebilirlik.
         var rows = new List<object[]>();
-        foreach (var k0 in app.Kalemler("seans", s.Id))
+        foreach (var kalem in app.Kalemler("seans", s.Id))
         {
-            if (Cevir.Bos(k0["lot_no"]) && Cevir.Bos(k0["implant_marka"])) continue;
-            string olcu = (!Cevir.Bos(k0["implant_cap"]) || !Cevir.Bos(k0["implant_boy"])) ? Tr.SayiKisa(k0["implant_cap"], 1) + " × " + Tr.SayiKisa(k0["implant_boy"], 1) + " mm" : string.Empty;
-            rows.Add(new object[] { k0.Metin("dis_no"), (k0.Metin("implant_marka") + " " + k0.Metin("implant_model")).Trim(), olcu,
-                k0.Metin("lot_no"), k0.Metin("seri_udi"), Tr.TarihBicim(k0["garanti_bitis"]) });
+            if (Cevir.Bos(kalem["lot_no"]) && Cevir.Bos(kalem["implant_marka"])) continue;
+            string olcu = (!Cevir.Bos(kalem["implant_cap"]) || !Cevir.Bos(kalem["implant_boy"])) ? Tr.SayiKisa(kalem["implant_cap"], 1) + " × " + Tr.SayiKisa(kalem["implant_boy"], 1) + " mm" : string.Empty;
+            rows.Add(new object[] { kalem.Metin("dis_no"), (kalem.Metin("implant_marka") + " " + kalem.Metin("implant_model")).Trim(), olcu,
+                kalem.Metin("lot_no"), kalem.Metin("seri_udi"), Tr.TarihBicim(kalem["garanti_bitis"]) });
         }
         if (rows.Count > 0)
         {
@@ -330,7 +329,7 @@ public static class GrArayuz
     public static UIElement HakedisDetay(Kayit k, Uygulama app)
     {
         string bas = k.Metin("donem_bas"), bit = k.Metin("donem_bit");
-        string yard = k.Metin("durum") switch
+        string aciklama = k.Metin("durum") switch
         {
             "taslak" => "Taslak: yönetici kontrol edip hekim onayına gönderir.",
             "hekim_onayinda" => "Hekim onayı bekleniyor: hekim kendi girişinde Hakediş hesabı ekranından onaylar.",
@@ -338,7 +337,7 @@ public static class GrArayuz
             "odendi" => "Ödendi.",
             _ => ""
         };
-        return Ui.Bolum("Onay akışı", Ui.Dikey(10, yard.Length > 0 ? Ui.Uyari(yard, k.Metin("durum") == "hekim_onayinda" ? "uyari" : "bilgi") : null,
+        return Ui.Bolum("Onay akışı", Ui.Dikey(10, aciklama.Length > 0 ? Ui.Uyari(aciklama, k.Metin("durum") == "hekim_onayinda" ? "uyari" : "bilgi") : null,
             Dugmeler(Ui.Buton("Hakediş hesabı", onem: "ikincil", simge: "hesap", tiklandi: () => Gezgin.Sayfa("hakedis-hesap", new { bas, bit })))));
     }
 
@@ -381,14 +380,14 @@ public static class GrArayuz
         string pax = t.Metin("ad_soyad") + (t.Tam("refakatci_sayisi") > 0 ? " (+" + t.Tam("refakatci_sayisi").ToString(ClinicBilling.Inv) + " refakatçi)" : string.Empty);
         string ozet = "Hasta: " + pax + "\nVarış: " + Tr.TarihSaatBicim(t["varis_zamani"]) + " " + t.Metin("varis_ucus_no") +
             (Cevir.Bos(t["donus_zamani"]) ? string.Empty : "\nDönüş: " + Tr.TarihSaatBicim(t["donus_zamani"]) + " " + t.Metin("donus_ucus_no"));
-        string oteller = Cevir.Bos(t["otel_id"]) ? null : app.GorunumAdi("cari_firma", t.Tam("otel_id"));
+        string otelAdi = Cevir.Bos(t["otel_id"]) ? null : app.GorunumAdi("cari_firma", t.Tam("otel_id"));
         if (!Cevir.Bos(t["transfer_firma_id"]))
         {
             Kayit acente = ClinicBilling.Satir(app, "cari_firma", t.Tam("transfer_firma_id"));
             if (acente != null)
             {
-                string wa1 = ClinicBilling.WhatsappLink(acente["telefon"], "Transfer talebi\n" + ozet + "\nAlış: " + (Cevir.Bos(t["varis_havalimani"]) ? "Havalimanı" : t.Metin("varis_havalimani")) + " → " + (oteller ?? "otel"));
-                if (wa1 != null) dug.Add(Ui.Buton("Şoföre mesaj", "hayalet", "arac", () => Ileti.Baglanti(wa1)));
+                string soforMesaji = ClinicBilling.WhatsappLink(acente["telefon"], "Transfer talebi\n" + ozet + "\nAlış: " + (Cevir.Bos(t["varis_havalimani"]) ? "Havalimanı" : t.Metin("varis_havalimani")) + " → " + (otelAdi ?? "otel"));
+                if (soforMesaji != null) dug.Add(Ui.Buton("Şoföre mesaj", "hayalet", "arac", () => Ileti.Baglanti(soforMesaji)));
             }
         }
         if (!Cevir.Bos(t["otel_id"]))
@@ -396,8 +395,8 @@ public static class GrArayuz
             Kayit otel = ClinicBilling.Satir(app, "cari_firma", t.Tam("otel_id"));
             if (otel != null)
             {
-                string wa2 = ClinicBilling.WhatsappLink(otel["telefon"], "Rezervasyon talebi\n" + ozet + "\nGiriş: " + Tr.TarihBicim(t["otel_giris"]) + " · Çıkış: " + Tr.TarihBicim(t["otel_cikis"]));
-                if (wa2 != null) dug.Add(Ui.Buton("Otele mesaj", "hayalet", "yatak", () => Ileti.Baglanti(wa2)));
+                string otelMesaji = ClinicBilling.WhatsappLink(otel["telefon"], "Rezervasyon talebi\n" + ozet + "\nGiriş: " + Tr.TarihBicim(t["otel_giris"]) + " · Çıkış: " + Tr.TarihBicim(t["otel_cikis"]));
+                if (otelMesaji != null) dug.Add(Ui.Buton("Otele mesaj", "hayalet", "yatak", () => Ileti.Baglanti(otelMesaji)));
             }
         }
         long id = t.Id;
@@ -434,8 +433,7 @@ public static class GrArayuz
         {
             var rows = planlar.Select(p =>
             {
-                long pid = p.Tam("id");
-                return new object[] { Ui.Baglanti(p.Metin("plan_no"), () => Gezgin.Ac("tedavi_plani", pid)),
+                return new object[] { Ui.Baglanti(p.Metin("plan_no"), () => Gezgin.Ac("tedavi_plani", p.Id)),
                     p.Metin("plan_adi"), Ui.SecimRozeti(app, "tedavi_plani", "durum", p["durum"]), ClinicBilling.Para(p["genel_toplam"], p["doviz"]) };
             }).ToList();
             icerik.Children.Add(Ui.Tablo(new TabloSutunu[] { new("Plan", false), "Ad", new("Durum", false), new("Toplam", true) }, rows));
@@ -457,8 +455,7 @@ public static class GrArayuz
             return Ui.Bos("Bugün randevu yok.", "takvim");
         var rows = randevular.Select(r =>
         {
-            long rid = r.Id;
-            return new object[] { Ui.Kalin(ClinicBilling.SaatDk(r["baslangic"])), Ui.Baglanti(app.GorunumAdi("hasta", r.Tam("hasta_id")), () => Gezgin.Sayfa("seans-kapat", new { randevu = rid })),
+            return new object[] { Ui.Kalin(ClinicBilling.SaatDk(r["baslangic"])), Ui.Baglanti(app.GorunumAdi("hasta", r.Tam("hasta_id")), () => Gezgin.Sayfa("seans-kapat", new { randevu = r.Id })),
                 app.GorunumAdi("hekim", r.Tam("hekim_id")), Ui.SecimRozeti(app, "randevu", "tur", r["tur"]), Ui.SecimRozeti(app, "randevu", "durum", r["durum"]),
                 RandevuRozetleri(r["uyarilar"]) };
         }).ToList();

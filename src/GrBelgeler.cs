@@ -26,7 +26,7 @@ namespace ObvoTra
             {
                 var s = (string)veri;
                 int on = "data:image/png;base64,".Length;
-                return Convert.FromBase64String(s.Substring(on, s.Length - on));
+                return Convert.FromBase64String(s.Substring(on));
             }
             catch (FormatException) { return null; }    // bozulmuş satır — belge yine dökülür
         }
@@ -81,22 +81,22 @@ namespace ObvoTra
             foreach (var ziyaret in satirlar.GroupBy(x => x.Tam("ziyaret_no")).OrderBy(g => g.Key))
             {
                 gruplu.Add(new[] { "**" + Localize(ziyaret.Key.ToString(Inv) + ". ziyaret", "Visit " + ziyaret.Key.ToString(Inv)) + "**", "", "", "", "", "" });
-                foreach (var kal in ziyaret)
+                foreach (var kalem in ziyaret)
                 {
-                    var islem = ClinicBilling.Satir(app, "islem", kal.Tam("islem_id"));
+                    var islem = ClinicBilling.Satir(app, "islem", kalem.Tam("islem_id"));
                     string ciktiAd = IsEnglish && islem != null && !Cevir.Bos(islem["ad_en"]) ? islem.Metin("ad_en") : (islem?.Metin("ad") ?? "");
-                    string dis = Cevir.Bos(kal["dis_no"]) ? "" : (ClinicBilling.Rakam(kal["dis_no"]) ? kal.Metin("dis_no") : app.Goster("plan_kalem", "dis_no", kal["dis_no"]));
-                    if (ClinicBilling.Rakam(kal["dis_no"]))
+                    string dis = Cevir.Bos(kalem["dis_no"]) ? "" : (ClinicBilling.Rakam(kalem["dis_no"]) ? kalem.Metin("dis_no") : app.Goster("plan_kalem", "dis_no", kalem["dis_no"]));
+                    if (ClinicBilling.Rakam(kalem["dis_no"]))
                     {
-                        int dn = int.Parse(kal.Metin("dis_no"), Inv);
+                        int dn = int.Parse(kalem.Metin("dis_no"), Inv);
                         if (!disPlan.TryGetValue(dn, out var lst)) disPlan[dn] = lst = new List<string>();
                         lst.Add(ciktiAd);
                     }
                     gruplu.Add(new[]
-                    { dis + (Cevir.Bos(kal["yuzeyler"]) ? "" : " " + kal.Metin("yuzeyler").Replace(",", "")),
-                      K(ciktiAd), kal.Tam("adet").ToString(Inv),
-                      ClinicBilling.Para(kal["birim_fiyat"], dvz), kal.Ondalik("indirim") > 0 ? "%" + Tr.SayiKisa(kal["indirim"]) : "",
-                      ClinicBilling.Para(kal["tutar"], dvz) });
+                    { dis + (Cevir.Bos(kalem["yuzeyler"]) ? "" : " " + kalem.Metin("yuzeyler").Replace(",", "")),
+                      K(ciktiAd), kalem.Tam("adet").ToString(Inv),
+                      ClinicBilling.Para(kalem["birim_fiyat"], dvz), kalem.Ondalik("indirim") > 0 ? "%" + Tr.SayiKisa(kalem["indirim"]) : "",
+                      ClinicBilling.Para(kalem["tutar"], dvz) });
                 }
             }
             b.Tablo(new[] { Localize("Diş", "Tooth"), Localize("İşlem", "Procedure"), Localize("Adet", "Qty"), Localize("Birim fiyat", "Unit price"), Localize("İnd.", "Disc."), Localize("Tutar", "Amount") }, gruplu,
@@ -305,7 +305,7 @@ namespace ObvoTra
             {
                 string m = o.Metin;
                 if (IsEnglish) foreach (var (tr, ing) in YolculukCeviri)
-                        if (m.StartsWith(tr, StringComparison.Ordinal)) { m = ing + m.Substring(tr.Length, m.Length - tr.Length); break; }
+                        if (m.StartsWith(tr, StringComparison.Ordinal)) { m = ing + m.Substring(tr.Length); break; }
                 satir.Add(new[] { gun[Tr.IsoGun(o.Zaman) - 1] + " " + o.Zaman.ToString("dd.MM.yyyy", Inv), o.Zaman.ToString("HH:mm", Inv), K(m) });
             }
             if (satir.Count == 0) satir.Add(new[] { "—", "", "" });

@@ -36,7 +36,7 @@ public static class GrImzaPng
     {
         const int W = 260, H = 70;
         // dokuyan bir taban eğri: adın crc'sinden genlik/frekans/sapma çıkarılır
-        var noktalar = new System.Collections.Generic.HashSet<int>();
+        var noktalar = new HashSet<int>();
         uint h = Crc32(Encoding.UTF8.GetBytes(metin));
         double genlik = 8 + (h % 9);               // 8..16
         double frekans = 0.035 + (h % 7) / 400.0;  // ~0.035..0.05
@@ -102,8 +102,8 @@ public static class GrImzaPng
         byte[] tipBytes = Encoding.ASCII.GetBytes(tip);
         s.Write(tipBytes);
         s.Write(veri);
-        var birlik = new byte[4];
-        Yaz32(birlik, 0, Crc32(tipBytes.Concat(veri).ToArray()));
-        s.Write(birlik);
+        var crcBaytlari = new byte[4];
+        Yaz32(crcBaytlari, 0, Crc32(tipBytes.Concat(veri).ToArray()));
+        s.Write(crcBaytlari);
     }
 }

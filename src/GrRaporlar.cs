@@ -29,12 +29,12 @@ public static class GrRaporlar
                 hastaId, bugun);
             if (bakiye <= 0.009m && gecikenler.Count == 0) continue;     // yalnız borçlular
             var kova = new decimal[] { 0, 0, 0, 0 };
-            var dh = "TRY";
+            var doviz = "TRY";
             foreach (var r in gecikenler)
             {
                 var g = Math.Abs(Tr.GunFarki(r["vade"], bugun));
                 kova[g <= 30 ? 0 : g <= 60 ? 1 : g <= 90 ? 2 : 3] += r.Ondalik("kalan");
-                dh = Cevir.Bos(r["doviz"]) ? "TRY" : r.Metin("doviz");
+                doviz = Cevir.Bos(r["doviz"]) ? "TRY" : r.Metin("doviz");
             }
             var hasta = ClinicBilling.Satir(app, "hasta", hastaId);
             var wa = hasta == null ? null : ClinicBilling.WhatsappLink(hasta["telefon"],
@@ -43,10 +43,10 @@ public static class GrRaporlar
             satirlar.Add(new object[] {
                 Ui.Baglanti(app.GorunumAdi("hasta", hastaId), () => Gezgin.Ac("hasta", hastaId)),
                 Ui.Kalin(Tr.ParaBicim(bakiye, "₺")),
-                kova[0] == 0 ? "" : ClinicBilling.Para(kova[0], dh),
-                kova[1] == 0 ? "" : ClinicBilling.Para(kova[1], dh),
-                kova[2] == 0 ? "" : ClinicBilling.Para(kova[2], dh),
-                kova[3] == 0 ? "" : ClinicBilling.Para(kova[3], dh),
+                kova[0] == 0 ? "" : ClinicBilling.Para(kova[0], doviz),
+                kova[1] == 0 ? "" : ClinicBilling.Para(kova[1], doviz),
+                kova[2] == 0 ? "" : ClinicBilling.Para(kova[2], doviz),
+                kova[3] == 0 ? "" : ClinicBilling.Para(kova[3], doviz),
                 wa == null ? null : Ui.Buton("WhatsApp", "baglanti", "whatsapp", () => Ileti.Baglanti(wa))
             });
         }
@@ -68,26 +68,26 @@ public static class GrRaporlar
     {
         var satirlar = new List<object[]>();
         var toplam = 0m;
-        var iki = Tr.TarihEkle(Tr.Bugun(), -60, "day");
+        var altmisGunOnce = Tr.TarihEkle(Tr.Bugun(), -60, "day");
         foreach (var k in app.Db.Satirlar(
             "SELECT pk.*, p.`plan_no`, p.`hasta_id`, p.`doviz`, p.`kur`, p.`id` AS pid " +
             "FROM `plan_kalem` pk JOIN `tedavi_plani` p ON p.`id` = pk.`tedavi_plani_id` " +
             "WHERE p.`durum` IN ('kabul','devam') AND pk.`durum` IN ('planlandi','yapiliyor') " +
             "ORDER BY p.`hasta_id`, pk.`ziyaret_no`, pk.`sira`"))
         {
-            var dh = Cevir.Bos(k["doviz"]) ? "TRY" : k.Metin("doviz");
-            var tlKarsilik = k.Ondalik("kalem_payi") * (dh == "TRY" ? 1 : k.Ondalik("kur"));
+            var doviz = Cevir.Bos(k["doviz"]) ? "TRY" : k.Metin("doviz");
+            var tlKarsilik = k.Ondalik("kalem_payi") * (doviz == "TRY" ? 1 : k.Ondalik("kur"));
             toplam += tlKarsilik;
             var sonSeans = app.Db.DegerMetin(
                 "SELECT MAX(`tarih`) FROM `seans` WHERE `hasta_id` = ?", k.Tam("hasta_id"));
-            var gec = !string.IsNullOrEmpty(sonSeans) && string.CompareOrdinal(sonSeans, iki) < 0;
+            var gec = !string.IsNullOrEmpty(sonSeans) && string.CompareOrdinal(sonSeans, altmisGunOnce) < 0;
             satirlar.Add(new object[] {
                 app.GorunumAdi("hasta", k.Tam("hasta_id")),
                 Ui.Baglanti(k.Metin("plan_no"), () => Gezgin.Ac("tedavi_plani", k.Tam("pid"))),
                 k.Metin("dis_no"),
                 app.GorunumAdi("islem", k.Tam("islem_id")),
                 Ui.SecimRozeti(app, "plan_kalem", "durum", k["durum"]),
-                ClinicBilling.Para(k["kalem_payi"], dh),
+                ClinicBilling.Para(k["kalem_payi"], doviz),
                 Tr.ParaBicim(tlKarsilik, "₺"),
                 string.IsNullOrEmpty(sonSeans) ? (UIElement)Ui.Yazi("—")
                     : gec ? Ui.Yatay(6, Ui.Yazi(Tr.TarihBicim(sonSeans)), Ui.Rozet("60+ gün", "turuncu"))
@@ -110,7 +110,7 @@ public static class GrRaporlar
                 "SELECT pk.*, p.`plan_no`, p.`hasta_id`, p.`id` AS pid, p.`doviz` " +
                 "FROM `plan_kalem` pk JOIN `tedavi_plani` p ON p.`id` = pk.`tedavi_plani_id` " +
                 "WHERE pk.`ucretlendirilmemis` = 1 ORDER BY pk.`id` DESC")
-            .Select(k => (object[])new object[] { app.GorunumAdi("hasta", k.Tam("hasta_id")),
+            .Select(k => new object[] { app.GorunumAdi("hasta", k.Tam("hasta_id")),
                 Ui.Baglanti(k.Metin("plan_no"), () => Gezgin.Ac("tedavi_plani", k.Tam("pid"))),
                 k.Metin("dis_no"), app.GorunumAdi("islem", k.Tam("islem_id")),
                 Tr.TarihBicim(k["yapilma_tarihi"]), ClinicBilling.Para(k["tutar"], k["doviz"]) }).ToList(),
@@ -124,7 +124,7 @@ public static class GrRaporlar
     // ---- İmplant (UDİ / lot) ----
     public static object Implant(Uygulama app, SayfaBaglami b)
     {
-        var durum = new ImplantFilterState { PageContext = b, app = app };
+        var durum = new ImplantFilterState { PageContext = b, App = app };
         var lot = ClinicBilling.Metin(b.Al("lot"));
         var sql =
             "SELECT sk.*, s.`tarih` AS s_tarih, s.`hasta_id`, s.`hekim_id` AS s_hekim " +
@@ -139,7 +139,7 @@ public static class GrRaporlar
         }
         var kayitlar = app.Db.Satirlar(sql + " ORDER BY s.`tarih` DESC", parametre);
         var disa = new List<IReadOnlyList<object>>();
-        durum.disa = disa;
+        durum.Disa = disa;
         var satirlar = new List<object[]>();
         foreach (var k in kayitlar)
         {
@@ -158,8 +158,8 @@ public static class GrRaporlar
         durum.SearchBox = Ui.Metin(null, lot, "Lot numarasıyla ara (geri çağırma)", minG: 0);
         durum.SearchBox.Width = 320;
         durum.SearchBox.Kutu.KeyDown += durum.OnSearchKeyDown;
-        durum.basliklar = new[] { "Tarih", "Hasta", "TCKN / Pasaport", "Diş", "Marka", "Model", "Çap (mm)", "Boy (mm)", "Lot", "Seri / UDI", "Hekim", "Garanti bitişi" };
-        var b2 = new UIElement[] { durum.SearchBox,
+        durum.Basliklar = new[] { "Tarih", "Hasta", "TCKN / Pasaport", "Diş", "Marka", "Model", "Çap (mm)", "Boy (mm)", "Lot", "Seri / UDI", "Hekim", "Garanti bitişi" };
+        var aramaDugmeleri = new UIElement[] { durum.SearchBox,
             Ui.Buton("Ara", "ikincil", "ara", durum.ApplySearch),
             Ui.Buton("Excel / CSV (ÜTS / üretici)", "hayalet", "indir", durum.ExportCsv) };
         var tablo = Ui.Tablo(
@@ -171,7 +171,7 @@ public static class GrRaporlar
             bos: "Kayıtlı implant yok.",
             zebra: true);
         return Ui.Dikey(12,
-            Ui.Kart(GrArayuz.Dugmeler(b2)),
+            Ui.Kart(GrArayuz.Dugmeler(aramaDugmeleri)),
             Ui.Kart(tablo),
             Ui.Ipucu("ÜTS hastaya uygulama bildirimi ve üretici geri çağırması için hazır veri listesidir; ÜTS'ye otomatik gönderim yapılmaz."));
     }
@@ -193,7 +193,7 @@ public static class GrRaporlar
             var islemler = app.Db.Kolon(
                 "SELECT i.`ad` FROM `plan_kalem` pk JOIN `tedavi_plani` p ON p.`id` = pk.`tedavi_plani_id` " +
                 "JOIN `islem` i ON i.`id` = pk.`islem_id` WHERE p.`hasta_id` = ? AND pk.`durum` = 'yapildi'", hid)
-                .Select(Cevir.Metin).ToList()
+                .Select(Cevir.Metin)
                 .GroupBy(x => x)
                 .Select(g => (g.Count() > 1 ? g.Count().ToString(ClinicBilling.Inv) + "× " : "") + g.Key)
                 .ToList();
@@ -211,13 +211,13 @@ public static class GrRaporlar
             var varis = talep == null ? "" : Tr.TarihSaatBicim(talep["varis_zamani"]);
             var donus = talep == null ? "" : Tr.TarihSaatBicim(talep["donus_zamani"]);
             var police = talep?.Metin("police_no") ?? "";
-            var kurum2 = firma?.Metin("unvan") ?? "";
+            var araciKurum = firma?.Metin("unvan") ?? "";
             disa.Add(new object[] { ad, ulke, h.Metin("pasaport_no"), varis, donus, string.Join(", ", islemler),
                 plan?.Metin("doviz") ?? "", plan == null ? "" : Sayi(plan.Ondalik("genel_toplam")),
-                plan == null ? "" : Sayi(plan.Ondalik("genel_toplam_try")), Sayi(tahsil), police, kurum2, Sayi(komisyon) });
+                plan == null ? "" : Sayi(plan.Ondalik("genel_toplam_try")), Sayi(tahsil), police, araciKurum, Sayi(komisyon) });
             satirlar.Add(new object[] { Ui.Baglanti(ad, () => Gezgin.Ac("hasta", hid)), ulke, h.Metin("pasaport_no"),
                 varis, donus, Tr.Kisalt(string.Join(", ", islemler), 60), plan == null ? "" : ClinicBilling.Para(plan["genel_toplam"], plan["doviz"]),
-                Tr.ParaBicim(tahsil, "₺"), police, kurum2, komisyon == 0 ? "" : Tr.ParaBicim(komisyon, "₺") });
+                Tr.ParaBicim(tahsil, "₺"), police, araciKurum, komisyon == 0 ? "" : Tr.ParaBicim(komisyon, "₺") });
         }
         var basliklar = new[] { "Hasta", "Uyruk", "Pasaport", "Varış", "Dönüş",
             "Uygulanan işlemler", "Plan dövizi", "Plan toplamı", "TRY karşılığı",
@@ -239,9 +239,9 @@ public static class GrRaporlar
     {
         public SayfaBaglami PageContext;
         public MetinAlani SearchBox;
-        public Uygulama app;
-        public string[] basliklar;
-        public List<IReadOnlyList<object>> disa;
+        public Uygulama App;
+        public string[] Basliklar;
+        public List<IReadOnlyList<object>> Disa;
 
         internal void ApplySearch()
         {
@@ -256,7 +256,7 @@ public static class GrRaporlar
 
         internal void ExportCsv()
         {
-            DisaAktar.Tablo(app, "implant-takip-" + Tr.Bugun(), "İmplant takip", basliklar, disa);
+            DisaAktar.Tablo(App, "implant-takip-" + Tr.Bugun(), "İmplant takip", Basliklar, Disa);
         }
     }
 }
