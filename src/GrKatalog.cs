@@ -50,7 +50,7 @@ public static class GrKatalog
             ("FOTO", "Fotoğraf paylaşım izni", "fotograf_izni", "tr", fotoTr),
         };
 
-        var seçenek = new CY.Veri.KaydetSecenek { Sessiz = true, Denetim = false };
+        var secenek = new CY.Veri.KaydetSecenek { Sessiz = true, Denetim = false };
         var tr2id = new Dictionary<string, long>(StringComparer.Ordinal);
         foreach (var (kod, ad, tur, dil, icerik) in sablonlar)
         {
@@ -59,11 +59,11 @@ public static class GrKatalog
                 ["kod"] = kod, ["ad"] = ad, ["tur"] = tur, ["dil"] = dil, ["icerik"] = icerik,
                 ["onaylayan"] = "Örnek metin — klinik hukuk danışmanı ve mesul müdür onayından geçirilmelidir",
                 ["aktif"] = 1
-            }, secenek: seçenek);
+            }, secenek: secenek);
             if (dil == "tr" && !tr2id.ContainsKey(kod)) tr2id[kod] = id;
         }
 
-        const string AD = "CERRAHI", PRO = "PROTEZ", ENDO = "ENDO", IMP = "IMPLANT";
+        const string CER = "CERRAHI", PRO = "PROTEZ", ENDO = "ENDO", IMP = "IMPLANT";
 
         // (kod, TR ad, EN ad, kategori, uygulama, sonuc, TRY, EUR, GBP, tdb, kdv, sure, lab, malzeme, grup, onamKod, garanti, kontrol)
         (string kod, string tr, string en, string kat, string uyg, string sonuc, decimal tl, decimal eur, decimal gbp, decimal tdb, int kdv, int? sure, decimal lab, decimal mlz, string grup, string? onam, int garanti, int kontrol)[] islemler =
@@ -78,13 +78,13 @@ public static class GrKatalog
             ("FLR", "Fluorid uygulaması", "Fluoride application", "koruyucu", "agiz", "yok", 1200m, 30m, 25m, 900m, 10, 15, 0, 40m, "genel", null, 0, 6),
             ("FIS", "Fissür örtücü", "Fissure sealant", "pedodonti", "dis", "yok", 1100m, 30m, 25m, 850m, 10, 15, 0, 40m, "genel", null, 0, 6),
             ("SDD", "Süt dişi dolgusu", "Primary tooth filling", "pedodonti", "yuzey", "dolgu", 2200m, 55m, 45m, 1700m, 10, 30, 0, 80m, "genel", "GENEL", 1, 6),
-            ("SDC", "Süt dişi çekimi", "Primary tooth extraction", "pedodonti", "dis", "eksik", 1500m, 40m, 35m, 1200m, 10, 20, 0, 50m, "cerrahi", AD, 0, 0),
+            ("SDC", "Süt dişi çekimi", "Primary tooth extraction", "pedodonti", "dis", "eksik", 1500m, 40m, 35m, 1200m, 10, 20, 0, 50m, "cerrahi", CER, 0, 0),
             ("KD1", "Kompozit dolgu (tek yüzey)", "Composite filling (one surface)", "restoratif", "yuzey", "dolgu", 3000m, 80m, 70m, 2400m, 10, 30, 0, 150m, "genel", "GENEL", 1, 12),
             ("KD2", "Kompozit dolgu (iki yüzey)", "Composite filling (two surfaces)", "restoratif", "yuzey", "dolgu", 3800m, 100m, 85m, 3000m, 10, 40, 0, 200m, "genel", "GENEL", 1, 12),
             ("KN1", "Kanal tedavisi (tek kanal)", "Root canal treatment (one canal)", "endodonti", "dis", "kanal", 6500m, 170m, 145m, 5200m, 10, 60, 0, 400m, "genel", ENDO, 0, 6),
             ("KN3", "Kanal tedavisi (üç kanal)", "Root canal treatment (three canals)", "endodonti", "dis", "kanal", 11000m, 280m, 240m, 8800m, 10, 90, 0, 700m, "genel", ENDO, 0, 6),
-            ("CEK", "Diş çekimi", "Tooth extraction", "cerrahi", "dis", "eksik", 2500m, 70m, 60m, 2000m, 10, 30, 0, 100m, "cerrahi", AD, 0, 0),
-            ("GOM", "Gömülü yirmi yaş dişi çekimi", "Impacted wisdom tooth removal", "cerrahi", "dis", "eksik", 7500m, 200m, 170m, 6000m, 10, 60, 0, 300m, "cerrahi", AD, 0, 1),
+            ("CEK", "Diş çekimi", "Tooth extraction", "cerrahi", "dis", "eksik", 2500m, 70m, 60m, 2000m, 10, 30, 0, 100m, "cerrahi", CER, 0, 0),
+            ("GOM", "Gömülü yirmi yaş dişi çekimi", "Impacted wisdom tooth removal", "cerrahi", "dis", "eksik", 7500m, 200m, 170m, 6000m, 10, 60, 0, 300m, "cerrahi", CER, 0, 1),
             ("IMS", "İmplant (Straumann BLT)", "Dental implant (Straumann BLT)", "implant", "dis", "implant", 42000m, 900m, 780m, 30000m, 10, 60, 0, 11000m, "cerrahi", IMP, 10, 3),
             ("IMO", "İmplant (Osstem TSIII)", "Dental implant (Osstem TSIII)", "implant", "dis", "implant", 26000m, 550m, 480m, 20000m, 10, 60, 0, 5500m, "cerrahi", IMP, 10, 3),
             ("SNL", "Açık sinüs yükseltme", "Open sinus lift", "cerrahi", "cene", "yok", 25000m, 550m, 480m, 20000m, 10, 90, 0, 4500m, "cerrahi", IMP, 0, 3),
@@ -121,7 +121,7 @@ public static class GrKatalog
                 ["kontrol_ay"] = i.kontrol != 0 ? (object)i.kontrol : null,
                 ["komisyon_disi"] = i.kat == "turizm_hizmeti" ? 1 : 0,
                 ["aktif"] = 1
-            }, secenek: seçenek);
+            }, secenek: secenek);
         }
     }
 }

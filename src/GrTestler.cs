@@ -19,13 +19,13 @@ public static class GrTestler
                 ["durum"] = "kabul", ["paket_mi"] = 1, ["paket_fiyati"] = 2000 }, null,
                 new[] { new Kayit { ["islem_id"] = mua, ["dis_no"] = "tum_agiz", ["adet"] = 1, ["birim_fiyat"] = 1500 },
                         new Kayit { ["islem_id"] = pan, ["dis_no"] = "tum_agiz", ["adet"] = 1, ["birim_fiyat"] = 1000 } });
-            var pkalems = app.Kalemler("tedavi_plani", pid);
-            app.Dogrula(Math.Abs(pkalems[0].Ondalik("kalem_payi") - 1200m) < 0.01m && Math.Abs(pkalems[1].Ondalik("kalem_payi") - 800m) < 0.01m,
-                "Paket fiyatı kalemlere 1200 / 800 dağılmalı, bulunan: " + pkalems[0].Metin("kalem_payi") + " / " + pkalems[1].Metin("kalem_payi"));
+            var kalemler = app.Kalemler("tedavi_plani", pid);
+            app.Dogrula(Math.Abs(kalemler[0].Ondalik("kalem_payi") - 1200m) < 0.01m && Math.Abs(kalemler[1].Ondalik("kalem_payi") - 800m) < 0.01m,
+                "Paket fiyatı kalemlere 1200 / 800 dağılmalı, bulunan: " + kalemler[0].Metin("kalem_payi") + " / " + kalemler[1].Metin("kalem_payi"));
             app.Dogrula(Math.Abs(ClinicBilling.HastaBakiye(app, hasta)) < 0.01m, "Seans öncesi bakiye 0 olmalı (plan kalemi yapılmadan borca yazılmaz).");
             // Seansta tamamlanan plan kalemi.
             long sid = app.Kaydet("seans", new Kayit { ["hasta_id"] = hasta, ["hekim_id"] = hekim, ["tarih"] = Tr.Simdi() }, null,
-                new[] { new Kayit { ["plan_kalem_id"] = pkalems[0].Id, ["islem_id"] = mua, ["tamamlandi"] = 1 } });
+                new[] { new Kayit { ["plan_kalem_id"] = kalemler[0].Id, ["islem_id"] = mua, ["tamamlandi"] = 1 } });
             decimal bak = ClinicBilling.HastaBakiye(app, hasta);
             var p = app.Bul("tedavi_plani", pid);
             app.Dogrula(Math.Abs(bak - 1200m) < 0.01m, "Seans sonrası bakiye 1200 olmalı, bulunan: " + Cevir.Metin(bak));
@@ -55,8 +55,8 @@ public static class GrTestler
             // Onamsız seans tamamlanamaz.
             app.Dogrula(HataVar(() => CompleteSession()), "Onamsız dolgu seansta tamamlanmamalıydı.");
             // Onam imzala.
-            long sbn = app.Db.DegerTam("SELECT `id` FROM `onam_sablon` WHERE `kod` = 'GENEL' AND `dil` = 'tr'");
-            long oid = app.Kaydet("onam", new Kayit { ["hasta_id"] = hasta, ["sablon_id"] = sbn, ["tedavi_plani_id"] = pid, ["hekim_id"] = hekim,
+            long sablon = app.Db.DegerTam("SELECT `id` FROM `onam_sablon` WHERE `kod` = 'GENEL' AND `dil` = 'tr'");
+            long oid = app.Kaydet("onam", new Kayit { ["hasta_id"] = hasta, ["sablon_id"] = sablon, ["tedavi_plani_id"] = pid, ["hekim_id"] = hekim,
                 ["imzalayan_ad"] = "Test Hasta Onam", ["imza_zamani"] = Saat.Simdi.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss", Inv), ["durum"] = "imzalandi" });
             var onam = app.Bul("onam", oid);
             app.Dogrula(!Cevir.Bos(onam["sha256"]) && ClinicBilling.OnamDogru(onam)
@@ -89,8 +89,8 @@ public static class GrTestler
             app.Dogrula(HataVar(() => Randevu(app, hekim, hasta, gun, "14:00", "u4", 60, "cerrahi", pid)),
                 "Kapora alınmadan cerrahi randevu verilmemeli.");
             app.Kaydet("tahsilat", new Kayit { ["hasta_id"] = hasta, ["tedavi_plani_id"] = pid, ["tarih"] = Tr.Bugun(), ["tur"] = "kapora", ["odeme_yontemi"] = "nakit", ["doviz"] = "TRY", ["tutar"] = 5200 });
-            long cer = Randevu(app, hekim, hasta, gun, "14:00", "u4", 60, "cerrahi", pid);
-            app.Dogrula(cer > 0, "Kapora (%20) tahsil edildikten sonra cerrahi randevu verilmeli.");
+            long cerrahiRandevu = Randevu(app, hekim, hasta, gun, "14:00", "u4", 60, "cerrahi", pid);
+            app.Dogrula(cerrahiRandevu > 0, "Kapora (%20) tahsil edildikten sonra cerrahi randevu verilmeli.");
         });
 
         d.Test("Dövizli planda TRY tahsilat kur politikasına göre çevrilir ve taksitlere en eski vadeden düşer", app =>
@@ -106,8 +106,8 @@ public static class GrTestler
                 long pid = app.Kaydet("tedavi_plani", new Kayit { ["hasta_id"] = hasta, ["hekim_id"] = hekim, ["tarih"] = Gun(-50), ["doviz"] = "EUR", ["kur"] = 48,
                     ["durum"] = "kabul", ["kabul_tarihi"] = Gun(-50), ["pesinat"] = 200, ["taksit_sayisi"] = 4, ["ilk_taksit"] = Gun(-20) },
                     null, new[] { new Kayit { ["islem_id"] = Islem(app, "ZRK"), ["dis_no"] = "11", ["adet"] = 4, ["birim_fiyat"] = 250 } });
-                var taksits = Taksits(app, pid);
-                app.Dogrula(taksits.Count == 5 && Math.Abs(taksits.Sum(x => x.Ondalik("tutar")) - 1000m) < 0.01m,
+                var taksitler = Taksitler(app, pid);
+                app.Dogrula(taksitler.Count == 5 && Math.Abs(taksitler.Sum(x => x.Ondalik("tutar")) - 1000m) < 0.01m,
                     "Peşinat + 4 taksit toplamı 1000 € olmalı.");
                 // Günlük kurla: 15.000 ₺ / 50 = 300 €.
                 long tid = app.Kaydet("tahsilat", new Kayit { ["hasta_id"] = hasta, ["tedavi_plani_id"] = pid, ["tarih"] = Tr.Bugun(), ["tur"] = "taksit",
@@ -115,17 +115,17 @@ public static class GrTestler
                 var t = app.Bul("tahsilat", tid);
                 app.Dogrula(Math.Abs(t.Ondalik("plan_karsiligi") - 300m) < 0.01m && Math.Abs(t.Ondalik("tutar_try") - 15000m) < 0.01m,
                     "15.000 ₺ günlük kurla (50) 300 € sayılmalı, bulunan: " + t.Metin("plan_karsiligi"));
-                taksits = Taksits(app, pid);
-                app.Dogrula(taksits[0].Metin("durum") == "odendi" && Math.Abs(taksits[1].Ondalik("odenen") - 100m) < 0.01m && taksits[1].Metin("durum") == "gecikti"
-                    && Math.Abs(taksits[2].Ondalik("odenen")) < 0.01m,
+                taksitler = Taksitler(app, pid);
+                app.Dogrula(taksitler[0].Metin("durum") == "odendi" && Math.Abs(taksitler[1].Ondalik("odenen") - 100m) < 0.01m && taksitler[1].Metin("durum") == "gecikti"
+                    && Math.Abs(taksitler[2].Ondalik("odenen")) < 0.01m,
                     "Ödeme önce peşinata, kalan 100 € vadesi geçmiş 1. taksite düşmeli.");
                 // Plan kuru politikası: 4.800 ₺ / 48 = 100 € → 300 + 100 = 400 € toplam; 1. taksit kapanmalı.
                 app.AyarYaz("sektor_kur_politikasi", "plan");
                 app.Kaydet("tahsilat", new Kayit { ["hasta_id"] = hasta, ["tedavi_plani_id"] = pid, ["tarih"] = Tr.Bugun(), ["tur"] = "taksit",
                     ["odeme_yontemi"] = "nakit", ["doviz"] = "TRY", ["tutar"] = 4800 });
-                taksits = Taksits(app, pid);
+                taksitler = Taksitler(app, pid);
                 var plan = app.Bul("tedavi_plani", pid);
-                app.Dogrula(taksits[1].Metin("durum") == "odendi" && Math.Abs(plan.Ondalik("tahsil_edilen") - 400m) < 0.01m,
+                app.Dogrula(taksitler[1].Metin("durum") == "odendi" && Math.Abs(plan.Ondalik("tahsil_edilen") - 400m) < 0.01m,
                     "Plan kuru politikasında 4.800 ₺ = 100 € olmalı; 1. taksit kapanmalı.");
             }
             finally
@@ -139,20 +139,20 @@ public static class GrTestler
         {
             var (hekim, hasta) = Kisiler(app, "Hakediş");
             app.Kaydet("hekim", new Kayit { ["oran_protez"] = 40, ["oran_cerrahi"] = 50 }, hekim); // protez %40, cerrahi %50
-            long restoras = Islem(app, "ZRK"), cerrahi = Islem(app, "CEK");
+            long restorasyon = Islem(app, "ZRK"), cerrahi = Islem(app, "CEK");
             long pid = app.Kaydet("tedavi_plani", new Kayit { ["hasta_id"] = hasta, ["hekim_id"] = hekim, ["tarih"] = "2020-01-10", ["durum"] = "kabul" }, null,
-                new[] { new Kayit { ["islem_id"] = restoras, ["dis_no"] = "11", ["birim_fiyat"] = 12000 },
+                new[] { new Kayit { ["islem_id"] = restorasyon, ["dis_no"] = "11", ["birim_fiyat"] = 12000 },
                         new Kayit { ["islem_id"] = cerrahi, ["dis_no"] = "18", ["birim_fiyat"] = 2500 } });
             var pk = app.Kalemler("tedavi_plani", pid);
             long sid = app.Kaydet("seans", new Kayit { ["hasta_id"] = hasta, ["hekim_id"] = hekim, ["tarih"] = "2020-01-15 10:00:00", ["acil_gerekce"] = "Test: onam istisnası" }, null,
-                new[] { new Kayit { ["plan_kalem_id"] = pk[0].Id, ["islem_id"] = restoras, ["tamamlandi"] = 1 },
+                new[] { new Kayit { ["plan_kalem_id"] = pk[0].Id, ["islem_id"] = restorasyon, ["tamamlandi"] = 1 },
                         new Kayit { ["plan_kalem_id"] = pk[1].Id, ["islem_id"] = cerrahi, ["tamamlandi"] = 1 } });
             var hekimRow = app.Db.Satir("SELECT * FROM `hekim` WHERE `id` = ?", hekim);
-            var kalems = ClinicBilling.HakedisHesapla(app, hekimRow, "2020-01-01", "2020-01-31");
-            decimal hak = kalems.Sum(s => ClinicBilling.SatirNet(s) * s.Ondalik("oran") / 100m);
-            app.Dogrula(kalems.Count == 2 && Math.Abs(hak - 4600m) < 0.01m,
+            var hakedisKalemleri = ClinicBilling.HakedisHesapla(app, hekimRow, "2020-01-01", "2020-01-31");
+            decimal hak = hakedisKalemleri.Sum(s => ClinicBilling.SatirNet(s) * s.Ondalik("oran") / 100m);
+            app.Dogrula(hakedisKalemleri.Count == 2 && Math.Abs(hak - 4600m) < 0.01m,
                 "Hakediş (12000−3500 lab)×%40 + (2500−100 malzeme)×%50 = 4600 olmalı, bulunan: " + Cevir.Metin(hak));
-            long hid = app.Kaydet("hakedis", new Kayit { ["hekim_id"] = hekim, ["donem_bas"] = "2020-01-01", ["donem_bit"] = "2020-01-31", ["durum"] = "onaylandi" }, null, kalems);
+            long hid = app.Kaydet("hakedis", new Kayit { ["hekim_id"] = hekim, ["donem_bas"] = "2020-01-01", ["donem_bit"] = "2020-01-31", ["durum"] = "onaylandi" }, null, hakedisKalemleri);
             var h = app.Bul("hakedis", hid);
             app.Dogrula(Math.Abs(h.Ondalik("odenecek") - 4600m) < 0.01m && h.Metin("calisma_sekli") == "yuzdeli", "Ödenecek 4600 olmalı, bulunan: " + h.Metin("odenecek"));
             // Aynı kaynaklar ikinci kez hesaplanamaz.
@@ -204,6 +204,6 @@ public static class GrTestler
         return app.Kaydet("randevu", ek);
     }
 
-    private static List<Kayit> Taksits(Uygulama app, long pid) => app.Db.Satirlar(
+    private static List<Kayit> Taksitler(Uygulama app, long pid) => app.Db.Satirlar(
         "SELECT * FROM `taksit` WHERE `tedavi_plani_id` = ? ORDER BY `vade`, `sira`", pid);
 }

@@ -216,8 +216,8 @@ public sealed class ObvoTraSektoru : ArayuzSektoru
         if (talep is not null) yield return new("liste-talep-yolculuk", "v:talep", talep.Id);
         var onam = app.Listele("onam", new Kosul { ["durum"] = "imzalandi" }, "id DESC", 1).FirstOrDefault();
         if (onam is not null) yield return new("liste-onam-imzali", "v:onam", onam.Id);
-        var odemegerde = app.Listele("tedavi_plani", new Kosul { ["odeme_geride"] = 1 }, "id DESC", 1).FirstOrDefault();
-        if (odemegerde is not null) yield return new("liste-plan-odeme-geride", "v:tedavi_plani", odemegerde.Id);
+        var odemeGeride = app.Listele("tedavi_plani", new Kosul { ["odeme_geride"] = 1 }, "id DESC", 1).FirstOrDefault();
+        if (odemeGeride is not null) yield return new("liste-plan-odeme-geride", "v:tedavi_plani", odemeGeride.Id);
         yield return new("rapor-implant-takip-lot", "r:implant-takip", new { lot = "SW2K" });
     }
 }
