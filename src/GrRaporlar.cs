@@ -28,14 +28,15 @@ public static class GrRaporlar
                 "SELECT `vade`, `kalan`, `doviz` FROM `taksit` WHERE `hasta_id` = ? AND `durum` <> 'odendi' AND `vade` < ?",
                 hastaId, bugun);
             if (bakiye <= 0.009m && gecikenler.Count == 0) continue;     // yalnız borçlular
-            var kova = new decimal[] { 0, 0, 0, 0 };
-            var doviz = "TRY";
+            var kova = new Dictionary<string, decimal[]>();
             foreach (var r in gecikenler)
             {
                 var g = Math.Abs(Tr.GunFarki(r["vade"], bugun));
-                kova[g <= 30 ? 0 : g <= 60 ? 1 : g <= 90 ? 2 : 3] += r.Ondalik("kalan");
-                doviz = Cevir.Bos(r["doviz"]) ? "TRY" : r.Metin("doviz");
+                var doviz = Cevir.Bos(r["doviz"]) ? "TRY" : r.Metin("doviz");
+                if (!kova.ContainsKey(doviz)) kova[doviz] = new decimal[] { 0, 0, 0, 0 };
+                kova[doviz][g <= 30 ? 0 : g <= 60 ? 1 : g <= 90 ? 2 : 3] += r.Ondalik("kalan");
             }
+            string Kova(int i) => string.Join(" + ", kova.Where(d => d.Value[i] != 0).Select(d => ClinicBilling.Para(d.Value[i], d.Key)));
             var hasta = ClinicBilling.Satir(app, "hasta", hastaId);
             var wa = hasta == null ? null : ClinicBilling.WhatsappLink(hasta["telefon"],
                 $"Sayın {hasta.Metin("ad")} {hasta.Metin("soyad")}, {(string.IsNullOrEmpty(kurum) ? "kliniğimiz" : kurum)} nezdinde vadesi geçmiş ödemeniz bulunmaktadır. Bilgi için bize ulaşabilirsiniz.");
@@ -43,10 +44,7 @@ public static class GrRaporlar
             satirlar.Add(new object[] {
                 Ui.Baglanti(app.GorunumAdi("hasta", hastaId), () => Gezgin.Ac("hasta", hastaId)),
                 Ui.Kalin(Tr.ParaBicim(bakiye, "₺")),
-                kova[0] == 0 ? "" : ClinicBilling.Para(kova[0], doviz),
-                kova[1] == 0 ? "" : ClinicBilling.Para(kova[1], doviz),
-                kova[2] == 0 ? "" : ClinicBilling.Para(kova[2], doviz),
-                kova[3] == 0 ? "" : ClinicBilling.Para(kova[3], doviz),
+                Kova(0), Kova(1), Kova(2), Kova(3),
                 wa == null ? null : Ui.Buton("WhatsApp", "baglanti", "whatsapp", () => Ileti.Baglanti(wa))
             });
         }

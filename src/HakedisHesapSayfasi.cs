@@ -67,7 +67,7 @@ public static class HakedisHesapSayfasi
         }
 
         var hekimler = app.Listele("hekim", new Kosul { ["aktif"] = 1 }, "ad_soyad ASC");
-        var basGirdi = Ui.Tarih(null, basTarihi, false);
+        var basGirdi = Ui.Tarih(null, DateTime.ParseExact(bas, "yyyy-MM-dd", Inv), false);
         basGirdi.Width = 150;
         var bitGirdi = Ui.Tarih(null, DateTime.ParseExact(bit, "yyyy-MM-dd", Inv), false);
         bitGirdi.Width = 150;

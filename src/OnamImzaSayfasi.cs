@@ -266,7 +266,7 @@ public static class OnamImzaSayfasi
         ImzaAlani? iVeli = null, iTercuman = null;
         var iHasta = CreateSignatureField(Localize("Hasta imzası", "Patient signature"), true);
         if (veliGerekli) { iVeli = CreateSignatureField(Localize("Veli imzası", "Guardian signature"), true); }
-        if (tercumanGerekli) { iTercuman = CreateSignatureField("", true); }
+        if (tercumanGerekli) { iTercuman = CreateSignatureField("Tercüman imzası", true); }
         var iHekim = CreateSignatureField(Localize("Hekim imzası", "Dentist signature"), false);
         var imzaIzgara = new WrapPanel();
         foreach (var ia in new[] { iHasta, iVeli, iTercuman, iHekim })

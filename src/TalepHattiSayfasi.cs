@@ -30,7 +30,7 @@ namespace ObvoTra
             Kosul kosul = new Kosul { ["tarih >="] = Tr.TarihEkle(Tr.Bugun(), -180) };
             if (kaynakFiltre.Length > 0) { kosul["kaynak"] = kaynakFiltre; }
 
-            List<Kayit> talepler = app.Listele("talep", kosul, "sonraki_takip ASC, tarih DESC", 500);
+            List<Kayit> talepler = app.Listele("talep", kosul, "sonraki_takip ASC, tarih DESC");
 
             Dictionary<string, List<Kayit>> sutun = sira.ToDictionary(x => x, _ => new List<Kayit>(), StringComparer.Ordinal);
             foreach (Kayit t in talepler)
