@@ -200,9 +200,9 @@ public static class Ui
         hedef.Cursor = Cursors.Hand;
         hedef.MouseLeftButtonUp += (_, _) => tiklandi();
         if (vurguFircasi is null || hedef is not Border b) return;
-        var eski = b.BorderBrush;
+        var eski = b.ReadLocalValue(Border.BorderBrushProperty);
         b.MouseEnter += (_, _) => b.SetResourceReference(Border.BorderBrushProperty, vurguFircasi);
-        b.MouseLeave += (_, _) => b.BorderBrush = eski;
+        b.MouseLeave += (_, _) => b.SetValue(Border.BorderBrushProperty, eski);
     }
 
     // ---- rozet, uyarı, kutucuk
