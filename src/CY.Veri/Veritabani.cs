@@ -141,8 +141,8 @@ public sealed class Veritabani : IDisposable
         try
         {
             islem();
+            Sorgu(derinlik == 1 ? "COMMIT" : "RELEASE " + ad);
             derinlik--;
-            Sorgu(derinlik == 0 ? "COMMIT" : "RELEASE " + ad);
         }
         catch
         {
